@@ -28,7 +28,7 @@ internal sealed class AdvisoryCache(string path)
             CacheFile? loaded = null;
             try
             {
-                await using FileStream file = new(fp, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete);
+                using FileStream file = new(fp, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete);
                 // A file over 128 MiB, or one that is missing or unreadable, gives an empty cache
                 // instead of an error.
                 if (file.Length <= MaxCacheBytes) loaded = await JsonSerializer.DeserializeAsync<CacheFile>(file, cancellationToken: cancellation);

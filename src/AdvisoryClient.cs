@@ -63,7 +63,7 @@ internal sealed class AdvisoryClient(HttpClient http, AdvisoryCache cache)
         using HttpResponseMessage response = await http.SendAsync(request, cancellation);
         // Non-success status codes throw instead of being parsed as JSON.
         response.EnsureSuccessStatusCode();
-        await using Stream body = await response.Content.ReadAsStreamAsync(cancellation);
+        using Stream body = await response.Content.ReadAsStreamAsync(cancellation);
         return await JsonDocument.ParseAsync(body, cancellationToken: cancellation);
     }
 
@@ -186,14 +186,14 @@ internal sealed class AdvisoryClient(HttpClient http, AdvisoryCache cache)
             // confirmed.
             bool known = kev.Contains(item.Id) || item.KnownExploited;
             yield return new Finding(
-                known && match.Confirmed ? Priority.Important : Priority.Low,
+                known && match.Confirmed ? Priority.KnownExploited : Priority.Review,
                 "Installed app", item.Id,
                 $"{app.Name}, installed version {app.Version}. {identity}{(known ? " This vulnerability is listed as exploited in the wild." : "")}\r\n" +
                     $"Product match score {match.Confidence}/100. NVD data checked {result.CheckedAt.ToLocalTime():g}.\r\n\r\n" + item.Description,
                 guidance + " Verify the installed version against the advisory after updating.",
                 "https://nvd.nist.gov/vuln/detail/" + item.Id,
-                Application: app, CanUpgrade: canUpgrade, Unverified: !match.Confirmed,
-                ExploitDetail: AdvisorySummary.DescribeImpact(item.Description), KnownExploited: known);
+                App: app, CanUpdate: canUpgrade, PossibleAppMatch: !match.Confirmed,
+                ExploitDetail: AdvisorySummary.DescribeImpact(item.Description), ExploitationReported: known);
         }
     }
 
@@ -312,7 +312,7 @@ internal sealed class AdvisoryClient(HttpClient http, AdvisoryCache cache)
                 // Matches the KEV catalog by the OSV ID or by any CVE alias.
                 bool known = kev.Contains(id) || aliases.Any(kev.Contains);
                 foreach (Dependency package in match.Value)
-                    findings.Add(new Finding(known ? Priority.Important : Priority.Moderate,
+                    findings.Add(new Finding(known ? Priority.KnownExploited : Priority.ActionNeeded,
                         "Dependency", $"{package.Name} {package.Version} · {id}",
                         $"OSV matched the locked {package.Ecosystem} package version." +
                         (aliases.Count == 0 ? "" : $" CVE aliases: {string.Join(", ", aliases)}.") +

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 
@@ -61,7 +62,7 @@ internal static partial class WinGetClient
         var sourceRows = new List<string>();
         // CRLF is normalised first so it yields one break, and lone CRs from redrawn progress
         // lines still split.
-        foreach (var raw in output.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n', '\r'))
+        foreach (var raw in output.Replace("\r\n", "\n").Split('\n', '\r'))
         {
             var line = raw.Trim();
             // A blank line ends the table, and later text counts as outside rows until another
@@ -248,7 +249,7 @@ internal static partial class WinGetClient
             if (process.ExitCode != 0)
                 return null;
             var lines = WinGetUpgradeOutput.StripControlSequences(output)
-                .Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                .Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).Select(line => line.Trim()).Where(line => line.Length > 0).ToArray();
             // The explanation is taken from the line after the one starting with the code, and
             // only if it is at most 400 characters.
             var index = Array.FindIndex(lines, line => line.StartsWith(code, StringComparison.OrdinalIgnoreCase));
@@ -301,6 +302,100 @@ internal static partial class WinGetClient
 
     // A list row is the name, the package id, the installed version and the available version,
     // optionally followed by the winget source column.
-    [GeneratedRegex(@"\A(?<name>.+?)\s+(?<id>[a-zA-Z0-9+][a-zA-Z0-9+_-]*(?:\.[a-zA-Z0-9+_-]+)+)\s+(?<installed>[vV]?[0-9][a-zA-Z0-9._+~-]*)\s+(?<available>[vV]?[0-9][a-zA-Z0-9._+~-]*)(?:\s+winget)?\z", RegexOptions.CultureInvariant, 100)]
-    private static partial Regex PackageRow();
+    private static readonly Regex PackageRowRegex = new(@"\A(?<name>.+?)\s+(?<id>[a-zA-Z0-9+][a-zA-Z0-9+_-]*(?:\.[a-zA-Z0-9+_-]+)+)\s+(?<installed>[vV]?[0-9][a-zA-Z0-9._+~-]*)\s+(?<available>[vV]?[0-9][a-zA-Z0-9._+~-]*)(?:\s+winget)?\z", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
+    private static Regex PackageRow() => PackageRowRegex;
+}
+
+/// <summary>The App updates page and the approved WinGet updates, one app at a time.</summary>
+internal sealed partial class MainWindow
+{
+    private void CreateUpdatesPage()
+    {
+        updateGrid.ReadOnly = false;
+        updateGrid.Columns.Add(new DataGridViewCheckBoxColumn { HeaderText = "Update", FillWeight = 12 });
+        AddColumns(updateGrid, "App", "Installed", "Available", "WinGet package");
+        foreach (DataGridViewColumn column in updateGrid.Columns) column.ReadOnly = column.Index != 0;
+        var selected = ControlFactory.CreateButton("Update selected", primary: true);
+        var all = ControlFactory.CreateButton("Update all");
+        selected.Click += async (_, _) => await UpdateAppsAsync(updateGrid.Rows.Cast<DataGridViewRow>()
+            .Where(row => row.Cells[0].Value is true).Select(row => (AppUpdate)row.Tag).ToArray());
+        all.Click += async (_, _) => await UpdateAppsAsync(report?.Updates ?? []);
+        var actions = ControlFactory.CreateFlow();
+        actions.Dock = DockStyle.Bottom;
+        actions.Controls.AddRange([selected, all]);
+        updatesPage.Controls.Add(updateGrid);
+        updatesPage.Controls.Add(actions);
+    }
+
+    private void ShowUpdates(IReadOnlyList<AppUpdate> updates)
+    {
+        Fill(updateGrid, updatesPage, "App updates", updates.Select(update => new object[]
+            { false, update.App.Name, update.App.Version, update.Package.AvailableVersion, update.Package.PackageId }));
+        for (var index = 0; index < updates.Count; index++) updateGrid.Rows[index].Tag = updates[index];
+    }
+
+    /// <summary>
+    /// After approval: the restore point when asked for (a refusal or failure stops before any
+    /// update), then each app in turn until the list ends, the user stops, or a result says no
+    /// further update should start now. Ends with each app's result.
+    /// </summary>
+    internal async Task UpdateAppsAsync(IReadOnlyList<AppUpdate> selected)
+    {
+        if (selected.Count == 0) return;
+        bool restorePoint;
+        using (var approval = new UpdateApprovalWindow(selected, preferences.DeveloperMode, Font))
+        {
+            if (approval.ShowDialog(this) != DialogResult.OK) return;
+            restorePoint = approval.CreateRestorePoint;
+        }
+        var stop = false;
+        var results = new List<string>();
+        var restart = false;
+        UpdateProgressWindow? progressWindow = null;
+        using (progressWindow = new UpdateProgressWindow(selected.Count, () => { stop = true; progressWindow?.StopAfterCurrent(); }))
+        {
+            progressWindow.Show(this);
+            try
+            {
+                if (restorePoint)
+                {
+                    progressWindow.ShowRestorePoint();
+                    await WindowsPowerShell.CreateRestorePointAsync();
+                }
+                for (var index = 0; index < selected.Count && !stop; index++)
+                {
+                    var target = selected[index];
+                    var current = index;
+                    progressWindow.BeginApp(index, target);
+                    AppUpdateResult result;
+                    try
+                    {
+                        result = await WinGetClient.UpgradeAsync(target,
+                            new Progress<UpdateProgress>(update => progressWindow.Report(current, update)), preferences.DeveloperMode);
+                    }
+                    catch (Exception error) when (error is InvalidOperationException or InvalidDataException or IOException or TimeoutException)
+                    {
+                        result = new AppUpdateResult("Update didn’t start", error.Message);
+                    }
+                    progressWindow.CompleteApp();
+                    results.Add($"{target.App.Name}: {result.Title}. {result.Detail}");
+                    restart |= result.RestartRequired;
+                    stop |= result.NoFurtherUpdateNow;
+                }
+            }
+            catch (Exception error) when (error is InvalidOperationException or Win32Exception)
+            {
+                results.Add("No app was updated. " + error.Message);
+            }
+            finally
+            {
+                progressWindow.Dismiss();
+            }
+        }
+        if (results.Count < selected.Count && !results.Any(line => line.StartsWith("No app", StringComparison.Ordinal)))
+            results.Add($"{selected.Count - results.Count} selected updates were not started.");
+        if (restart) results.Add("Restart Windows to finish the updates.");
+        MessageBox.Show(this, string.Join(Environment.NewLine + Environment.NewLine, results), "App update results",
+            MessageBoxButtons.OK, MessageBoxIcon.Information);
+    }
 }

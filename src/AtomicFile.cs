@@ -30,7 +30,7 @@ internal static class AtomicFile
         var temporaryPath = Prepare(path);
         try
         {
-            await using (var file = new FileStream(temporaryPath, FileMode.CreateNew, FileAccess.Write,
+            using (var file = new FileStream(temporaryPath, FileMode.CreateNew, FileAccess.Write,
                                                    FileShare.None, 65536, FileOptions.Asynchronous))
                 await JsonSerializer.SerializeAsync(file, contents, (JsonSerializerOptions?)null, cancellation);
 

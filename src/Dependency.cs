@@ -23,7 +23,7 @@ internal static class DependencyLock
     public static async Task<(IReadOnlyList<Dependency> Packages, int Skipped)> ReadAsync(string path, CancellationToken cancellation)
     {
         if (!IsSupported(path)) throw new InvalidDataException("Choose an npm package-lock.json or NuGet packages.lock.json file.");
-        await using FileStream file = new(path, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.Asynchronous);
+        using FileStream file = new(path, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.Asynchronous);
         // Size is checked before parsing, so a file over 16 MiB is rejected without being read
         // into a document.
         if (file.Length > MaxBytes) throw new InvalidDataException("The lockfile is larger than 16 MiB.");

@@ -149,7 +149,7 @@ internal sealed class FindingsList
                 entry.Tag = row;
                 entry.Cells[1].ToolTipText = label.Trim();
 
-                if (row.Priority == Priority.Urgent) {
+                if (row.Priority == Priority.KnownExploited) {
                     entry.Cells[2].Style.ForeColor = AppTheme.Urgent;
                     entry.Cells[2].Style.SelectionForeColor = AppTheme.SelectionText;
                 }
@@ -181,7 +181,7 @@ internal sealed class FindingsList
     private string DisplayPriority(FindingRow row) {
         if (showAdvisories) return row.PossibleMatch ? "Review match" : Finding.Label(row.Priority);
         if (row.PossibleMatch) return "Possible match";
-        if (row.Priority == Priority.Urgent) return "Used in attacks";
+        if (row.Priority == Priority.KnownExploited) return "Used in attacks";
         return row.Priority == Priority.ActionNeeded ? "Action needed" : "Check for an update";
     }
 

@@ -264,14 +264,14 @@ internal sealed partial class InstalledVersionProbe
   sealed record ExecutableVersion(
     string Path, string Version, string? Product, string? OriginalName);
 
-  [GeneratedRegex(@"\A[a-zA-Z0-9][a-zA-Z0-9._+-]{1,63}\z")]
-  private static partial Regex CommandName();
+  private static readonly Regex CommandNameRegex = new(@"\A[a-zA-Z0-9][a-zA-Z0-9._+-]{1,63}\z");
+  private static Regex CommandName() => CommandNameRegex;
 
   // Trailing dotted version numbers and architecture tags in a display name.
-  [GeneratedRegex(
+  private static readonly Regex DisplayVersionSuffixRegex = new(
     @"(?:\s+v?[0-9]+(?:\.[0-9]+)+|\s*\((?:x86|x64|arm64|32-bit|64-bit)\))+\z",
-    RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
-  private static partial Regex DisplayVersionSuffix();
+    RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+  private static Regex DisplayVersionSuffix() => DisplayVersionSuffixRegex;
 }
 
 /// Resolves one locally-owned executable through reparse points before asking
@@ -316,7 +316,7 @@ internal sealed class LocalExecutablePaths
         if ((attributes & FileAttributes.ReparsePoint) == 0)
           return current;
         // returnFinalTarget is false so intermediate hops cannot skip the checks.
-        current = Normalize(File.ResolveLinkTarget(current, returnFinalTarget: false)?.FullName);
+        current = Normalize(Microsoft.IO.File.ResolveLinkTarget(current, returnFinalTarget: false)?.FullName);
       }
       catch (Exception error) when (IsPathError(error))
       {

@@ -1,13 +1,5 @@
 namespace Galveno;
 
-internal enum AppVersionSource
-{
-    RegisteredDisplayVersion,
-    ClickOnceManifest,
-    ExecutableVersion,
-    PathCopy,
-}
-
 internal sealed record AppInventory(InstalledApp[] Apps, int RegistriesRead, int AccessFailures);
 
 internal sealed record AppVersionEvidence(
@@ -53,9 +45,9 @@ internal static partial class AppVersions
     private static Version Normalize(Version version) =>
         new(version.Major, version.Minor, Math.Max(0, version.Build), Math.Max(0, version.Revision));
 
-    [System.Text.RegularExpressions.GeneratedRegex(
-        @"\A[vV]?[0-9]+(?:\.[a-zA-Z0-9]+)+(?:[-_][a-zA-Z0-9]+(?:[._-][a-zA-Z0-9]+)*)?\z")]
-    private static partial System.Text.RegularExpressions.Regex ResourceVersion();
+    private static readonly System.Text.RegularExpressions.Regex ResourceVersionRegex = new(
+        @"\A[vV]?[0-9]+(?:\.[a-zA-Z0-9]+)+(?:[-_][a-zA-Z0-9]+(?:[._-][a-zA-Z0-9]+)*)?\z");
+    private static System.Text.RegularExpressions.Regex ResourceVersion() => ResourceVersionRegex;
 }
 
 internal sealed record InstalledApp(
@@ -70,3 +62,41 @@ internal sealed record InstalledApp(
     /// </summary>
     public bool IsRegistered => VersionEvidence?.Source is not AppVersionSource.PathCopy;
 }
+
+/// <summary>
+/// One scan result. Link and ActionUri are opened only through FindingLinks.
+/// </summary>
+internal sealed record Finding(
+    Priority Priority,
+    string Area,
+    string Title,
+    string Detail,
+    string Guidance,
+    string? Link = null,
+    string? ActionUri = null,
+    InstalledApp? App = null,
+    bool CanUpdate = false,
+    bool PossibleAppMatch = false,
+    string? ExploitDetail = null,
+    bool ExploitationReported = false,
+    string[]? CisaKevIds = null)
+{
+    /// <summary>
+    /// The kind of remedy, which FindingsList.DisplayAction turns into plain text.
+    /// </summary>
+    public string Mitigation => CanUpdate ? "Update in GALVENO"
+        : ActionUri is not null ? "Windows Settings"
+        : App is not null ? "Manual update"
+        : "Follow guidance";
+
+    /// <summary>Priority text shown in developer mode.</summary>
+    public static string Label(Priority priority) => priority switch
+    {
+        Priority.KnownExploited => "Known exploited",
+        Priority.ActionNeeded => "Action needed",
+        _ => "Review",
+    };
+}
+
+/// <summary>One row of the Coverage page: what was checked, how far, and why.</summary>
+internal sealed record Coverage(string Check, string Status, string Detail);

@@ -88,7 +88,7 @@ internal sealed class PreferenceStore
                 new AppPreferences(
                     developer ?? AppPreferences.Defaults.DeveloperMode,
                     theme ?? AppPreferences.Defaults.Theme),
-                File.GetLastWriteTimeUtc(stream.SafeFileHandle),
+                File.GetLastWriteTimeUtc(path),
                 developer is null || theme is null);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
-using System.Formats.Tar;
+using ICSharpCode.SharpZipLib.Tar;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -48,7 +48,7 @@ internal sealed partial class ProductCatalog
             // download and falls back to itself.
             if (previous is null)
             {
-                await using FileStream file = new(path, FileMode.Open, FileAccess.Read,
+                using FileStream file = new(path, FileMode.Open, FileAccess.Read,
                     FileShare.Read | FileShare.Delete);
                 // A file over 128 MiB is treated as no cache.
                 if (file.Length <= MaxCacheBytes)
@@ -90,8 +90,8 @@ internal sealed partial class ProductCatalog
             using HttpResponseMessage response = await http.GetAsync(
                 Feed, HttpCompletionOption.ResponseHeadersRead, deadline.Token);
             response.EnsureSuccessStatusCode();
-            await using Stream body = await response.Content.ReadAsStreamAsync(deadline.Token);
-            await using GZipStream gzip = new(body, CompressionMode.Decompress, leaveOpen: false);
+            using Stream body = await response.Content.ReadAsStreamAsync(deadline.Token);
+            using GZipStream gzip = new(body, CompressionMode.Decompress, leaveOpen: false);
             var products = await ReadArchiveAsync(gzip, deadline.Token);
             CatalogCache download = new(DateTimeOffset.UtcNow, products);
             string? notice = null;
@@ -242,21 +242,21 @@ internal sealed partial class ProductCatalog
         return 200 * common / (input.Count + words.Count);
     }
 
-    [GeneratedRegex(@"\A[0-9][a-zA-Z0-9]*(?:[._-][a-zA-Z0-9]+)*\z")]
-    private static partial Regex VersionPattern();
+    private static readonly Regex VersionPatternRegex = new(@"\A[0-9][a-zA-Z0-9]*(?:[._-][a-zA-Z0-9]+)*\z");
+    private static Regex VersionPattern() => VersionPatternRegex;
 
-    [GeneratedRegex(
+    private static readonly Regex ArchitectureSuffixRegex = new(
         @"\s*(?:\((?:(?:32|64)-bit\s+)?(?:x86(?:_64)?|x64|amd64|arm64|aarch64|(?:32|64)-bit)(?:\s+(?:edition|[a-z]{2,3}(?:-[a-z0-9]{2,8})*))?\)|\((?:32|64)-bit\)|for windows)\s*$",
-        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
-    private static partial Regex ArchitectureSuffix();
+        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+    private static Regex ArchitectureSuffix() => ArchitectureSuffixRegex;
 
-    [GeneratedRegex(
+    private static readonly Regex DottedVersionSuffixRegex = new(
         @"\s+v?[0-9]+(?:\.[0-9]+)+(?:[a-z]+)?\s*$",
-        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
-    private static partial Regex DottedVersionSuffix();
+        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+    private static Regex DottedVersionSuffix() => DottedVersionSuffixRegex;
 
-    [GeneratedRegex(@"[\p{L}\p{Nd}+]+")]
-    private static partial Regex Word();
+    private static readonly Regex WordRegex = new(@"[\p{L}\p{Nd}+]+");
+    private static Regex Word() => WordRegex;
 
     private static string CleanName(string value, string version)
     {
@@ -276,10 +276,10 @@ internal sealed partial class ProductCatalog
     }
 
     private static string Words(string value) =>
-        string.Join(" ", Word().Matches(value.ToLowerInvariant()).Select(match => match.Value));
+        string.Join(" ", Word().Matches(value.ToLowerInvariant()).Cast<Match>().Select(match => match.Value));
 
-    private static string Compact(string value) => value.Replace(" ", "", StringComparison.Ordinal);
-    private static string Unescape(string value) => value.Replace(@"\", "", StringComparison.Ordinal);
+    private static string Compact(string value) => value.Replace(" ", "");
+    private static string Unescape(string value) => value.Replace(@"\", "");
 
     private static string PublisherKey(string value)
     {
@@ -308,32 +308,28 @@ internal sealed partial class ProductCatalog
     // every valid encoding, number, nested value, and chunk-boundary case.
     internal static async Task<CatalogProduct[]> ReadArchiveAsync(Stream stream, CancellationToken cancellation)
     {
-        // leaveOpen because the caller owns and disposes the decompression stream. With copyData
-        // false, each DataStream reads straight from the archive and is only usable until the next
-        // entry is requested.
-        await using TarReader tar = new(stream, leaveOpen: true);
+        // Not the stream owner, because the caller owns and disposes the decompression stream.
+        // Each entry's data is read straight from the archive until the next entry is requested.
+        using TarInputStream tar = new(stream, Encoding.UTF8) { IsStreamOwner = false };
         FeedReader parser = new();
         long total = 0;
 
-        while (await tar.GetNextEntryAsync(copyData: false, cancellation) is { } entry)
+        while (tar.GetNextEntry() is { } entry)
         {
-            // Written as a subtraction so total + entry.Length cannot overflow. Every entry counts
+            // Written as a subtraction so total + entry.Size cannot overflow. Every entry counts
             // against the 2 GiB limit, including entries skipped below.
-            if (entry.Length > MaxCatalogBytes - total)
+            if (entry.Size > MaxCatalogBytes - total)
             {
                 throw new InvalidDataException("The NVD software catalog exceeds the download limit.");
             }
-            total += entry.Length;
+            total += entry.Size;
 
-            if (entry.EntryType is not (TarEntryType.RegularFile or TarEntryType.V7RegularFile) ||
+            if (entry.TarHeader.TypeFlag is not (TarHeader.LF_NORMAL or TarHeader.LF_OLDNORM) ||
                 !entry.Name.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
             {
                 continue;
             }
-            if (entry.DataStream is Stream content)
-            {
-                await ReadFileAsync(content, parser, cancellation);
-            }
+            await ReadFileAsync(tar, parser, cancellation);
         }
 
         return parser.Finish();
@@ -533,11 +529,11 @@ internal sealed partial class ProductCatalog
     private static bool IsCpeComponent(string? value) =>
         value is { Length: > 0 and <= 256 } && CpeComponent().IsMatch(value);
 
-    [GeneratedRegex(@"(?<!\\):")]
-    private static partial Regex CpeSeparator();
+    private static readonly Regex CpeSeparatorRegex = new(@"(?<!\\):");
+    private static Regex CpeSeparator() => CpeSeparatorRegex;
 
-    [GeneratedRegex(@"\A(?:[a-z0-9._-]|\\[+!@$%&'(),;=~#])+\z")]
-    private static partial Regex CpeComponent();
+    private static readonly Regex CpeComponentRegex = new(@"\A(?:[a-z0-9._-]|\\[+!@$%&'(),;=~#])+\z");
+    private static Regex CpeComponent() => CpeComponentRegex;
 
     private sealed class ProductNames
     {

@@ -79,9 +79,9 @@ internal sealed partial class ReleaseVersion : IComparable<ReleaseVersion>
         return length is 0 ? string.CompareOrdinal(left, right) : length;
     }
 
-    [GeneratedRegex(@"\A(?:0|[1-9][0-9]*)\.(?:0|[1-9][0-9]*)\.(?:0|[1-9][0-9]*)" +
-                    @"(?:-[A-Za-z0-9-]+(?:\.[A-Za-z0-9-]+)*)?(?:\+[A-Za-z0-9-]+(?:\.[A-Za-z0-9-]+)*)?\z")]
-    private static partial Regex VersionPattern();
+    private static readonly Regex VersionPatternRegex = new(@"\A(?:0|[1-9][0-9]*)\.(?:0|[1-9][0-9]*)\.(?:0|[1-9][0-9]*)" +
+                    @"(?:-[A-Za-z0-9-]+(?:\.[A-Za-z0-9-]+)*)?(?:\+[A-Za-z0-9-]+(?:\.[A-Za-z0-9-]+)*)?\z");
+    private static Regex VersionPattern() => VersionPatternRegex;
 }
 
 /// <summary>Inputs and bounded timeouts for the foreground update foundation.</summary>

@@ -146,7 +146,7 @@ internal sealed class ScanRun
         if (visible) progress.Report(new ScanProgress(stage, "Checking…"));
         await work();
         if (visible && !cancellation.IsCancellationRequested)
-            progress.Report(new ScanProgress(stage, "Finished", 100, Done: true));
+            progress.Report(new ScanProgress(stage, "Finished", 100, Finished: true));
     }, cancellation);
 
     private async Task CheckComputerAsync()
@@ -166,7 +166,7 @@ internal sealed class ScanRun
             // text reports 117 registry entries.
             var copies = inventory.Count(app => !app.IsRegistered);
             var mismatches = inventory.Count(app => app.VersionEvidence is
-            { Source: AppVersionSource.Registry, RegisteredVersion.Length: > 0 } evidence &&
+            { Source: AppVersionSource.Executable, RegisteredVersion.Length: > 0 } evidence &&
                 !AppVersions.Equivalent(app.Version, evidence.RegisteredVersion));
             coverage.Enqueue(new Coverage("Installed app inventory",
                 inventoryComplete ? "Checked" : result.RegistriesRead == 0 ? "Unavailable" : "Partial",
@@ -265,9 +265,9 @@ internal sealed class ScanRun
                 // pending, remaining is 3 × NvdRequestSpacing. With 1 or 0 pending there is no
                 // estimate.
                 TimeSpan? remaining = pendingFetches <= 1
-                    ? null : AdvisoryClient.NvdRequestSpacing * (pendingFetches - 1);
+                    ? null : TimeSpan.FromTicks(AdvisoryClient.NvdRequestSpacing.Ticks * (pendingFetches - 1));
                 progress.Report(new ScanProgress(ScanStage.AppVulnerabilities,
-                    $"{index + 1} of {queries.Length} · {firstApp.Name}", 100 * index / queries.Length, EstimatedRemaining: remaining));
+                    $"{index + 1} of {queries.Length} · {firstApp.Name}", 100 * index / queries.Length, Estimate: remaining));
                 foreach (var item in query) appCoverage[item.App.Registration] = AdvisoryUnavailable;
                 await CheckAsync(stage, async () =>
                 {
@@ -406,7 +406,7 @@ internal sealed class ScanRun
                     : numericKbs.Length > 0 ? "https://support.microsoft.com/help/" + numericKbs[0]
                     : cves.Length > 0 ? "https://msrc.microsoft.com/update-guide/vulnerability/" + cves[0] : null;
                 // An update is ActionNeeded only when one of its CVEs is on the KEV list.
-                findings.Enqueue(new Finding(cisa.Length > 0 ? Priority.ActionNeeded : Priority.Watch,
+                findings.Enqueue(new Finding(cisa.Length > 0 ? Priority.ActionNeeded : Priority.Review,
                     "Windows update", update.Title,
                     build + ". Windows Update reports this security update as applicable and pending." +
                     (kbs.Length == 0 ? "" : "\r\nKB articles: " + string.Join(", ", kbs) + ".") +

@@ -142,7 +142,7 @@ internal sealed class SelfUpdateSession : IDisposable
                 }
                 var body = await response.Content.ReadAsStreamAsync(deadline.Token)
                     .ConfigureAwait(false);
-                await using (body)
+                using (body)
                 {
                     candidate = new StagedInstaller(options.StagingRoot, offer.Artifact.Filename);
                     await candidate.DownloadAsync(
@@ -193,7 +193,7 @@ internal sealed class SelfUpdateSession : IDisposable
                     "Download and verify the installer before installing.");
                 // One handle from verification through process creation closes both the
                 // time-of-check/time-of-use rename gap and concurrent-writer corruption.
-                await using var file = installer.OpenForLaunch();
+                using var file = installer.OpenForLaunch();
                 await StagedInstaller.VerifyBytesAsync(
                     file, offer.Artifact, null, null, cancellation).ConfigureAwait(false);
                 EnsureOfferUnexpired(offer);
@@ -261,7 +261,7 @@ internal sealed class SelfUpdateSession : IDisposable
 
     private void EnsureActive()
     {
-        ObjectDisposedException.ThrowIf(disposed, this);
+        if (disposed) throw new ObjectDisposedException(nameof(SelfUpdateSession));
         if (launched)
         {
             throw new InvalidOperationException("The GALVENO installer has already been started.");
@@ -314,7 +314,7 @@ internal sealed class SelfUpdateSession : IDisposable
             throw new InvalidDataException("The signed update feed is too large.");
         }
         var source = await content.ReadAsStreamAsync(cancellation).ConfigureAwait(false);
-        await using (source)
+        using (source)
         {
             using var output = new MemoryStream();
             var buffer = new byte[8192];

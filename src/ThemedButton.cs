@@ -62,7 +62,7 @@ internal class ThemedButton : Button
         // rounds 1.25 down to 1, and 144 rounds 1.5 to 2.
         int borderWidth = Math.Max(
             1,
-            (int)Math.Round(DeviceDpi / 96d));
+            (int)Math.Round(e.Graphics.DpiX / 96d));
         Rectangle face = Rectangle.Inflate(bounds, -borderWidth, -borderWidth);
 
         bool primary = Tag is bool value && value;

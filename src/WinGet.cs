@@ -201,15 +201,27 @@ internal sealed partial class WinGetUpgradeOutput
     /// Matches CSI sequences, OSC strings ended by BEL or ESC \, character-set selections, and
     /// two-character escapes.
     /// </summary>
-    [GeneratedRegex("\\x1B(?:\\[[0-?]*[ -/]*[@-~]|\\][^\\x07\\x1B]*(?:\\x07|\\x1B\\\\)|[()][A-Za-z0-9]|[@-_])")]
-    private static partial Regex ControlSequence();
+    private static readonly Regex ControlSequenceRegex = new("\\x1B(?:\\[[0-?]*[ -/]*[@-~]|\\][^\\x07\\x1B]*(?:\\x07|\\x1B\\\\)|[()][A-Za-z0-9]|[@-_])");
+    private static Regex ControlSequence() => ControlSequenceRegex;
 
     /// <summary>
     /// Matches "received unit / total unit" in any letter case. Each number allows up to 12 integer
     /// digits and 4 decimal digits.
     /// </summary>
-    [GeneratedRegex(@"(?<received>[0-9]{1,12}(?:[.,][0-9]{1,4})?)\s*(?<receivedUnit>bytes?|[KMGT]i?B|B)\s*/\s*" +
+    private static readonly Regex DownloadAmountRegex = new(@"(?<received>[0-9]{1,12}(?:[.,][0-9]{1,4})?)\s*(?<receivedUnit>bytes?|[KMGT]i?B|B)\s*/\s*" +
                     @"(?<total>[0-9]{1,12}(?:[.,][0-9]{1,4})?)\s*(?<totalUnit>bytes?|[KMGT]i?B|B)\b",
-                    RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
-    private static partial Regex DownloadAmount();
+                    RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+    private static Regex DownloadAmount() => DownloadAmountRegex;
 }
+
+/// <summary>
+/// An installed app and the WinGet package offered for it. Record equality lets UpgradeAsync
+/// compare a fresh match with the approved one.
+/// </summary>
+internal sealed record AppUpdate(InstalledApp App, WinGetPackage Package);
+
+internal sealed record AppUpdateResult(
+    string Title,
+    string Detail,
+    bool RestartRequired = false,
+    bool NoFurtherUpdateNow = false);

@@ -5,12 +5,11 @@ internal static class WindowsChecks
     public const string DeepRequirement = "2 logical processors and 2 GiB of memory available to the app";
 
     /// <summary>
-    /// This uses memory available to the GC, which a configured limit can make lower than installed
-    /// memory.
+    /// This uses the installed physical memory, as .NET Framework reports no GC memory limit.
     /// </summary>
     public static bool DeepAvailable =>
         Environment.ProcessorCount >= 2 &&
-        GC.GetGCMemoryInfo().TotalAvailableMemoryBytes >= 2L * 1024 * 1024 * 1024;
+        new Microsoft.VisualBasic.Devices.ComputerInfo().TotalPhysicalMemory >= 2UL * 1024 * 1024 * 1024;
 
     public static Task<FirewallProfile[]> FirewallAsync(CancellationToken cancellation) =>
         WindowsPowerShell.ReadJsonAsync<FirewallProfile[]>(
@@ -66,3 +65,7 @@ internal static class WindowsChecks
             """,
             TimeSpan.FromSeconds(25), cancellation);
 }
+
+internal sealed record DefenderStatus(bool AntivirusEnabled, bool RealTimeProtectionEnabled, string? AMRunningMode);
+
+internal sealed record SmbStatus(bool EnableSMB1Protocol);
