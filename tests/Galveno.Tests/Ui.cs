@@ -1,0 +1,61 @@
+// The stand-ins' registry and data are shared, so test classes do not run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Galveno.Tests;
+
+/// <summary>
+/// Runs a test on an STA thread with a Windows Forms message loop, as the program runs, and
+/// answers the dialogs it opens.
+/// </summary>
+internal static class Ui
+{
+    // Mono's Windows Forms serves one message loop thread, so every window test runs on this one.
+    private static readonly Lazy<SynchronizationContext> Loop = new(() =>
+    {
+        SynchronizationContext? context = null;
+        using var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            context = new WindowsFormsSynchronizationContext();
+            SynchronizationContext.SetSynchronizationContext(context);
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return context!;
+    });
+
+    public static void Run(Func<Task> body)
+    {
+        var done = new TaskCompletionSource<bool>();
+        Loop.Value.Post(async _ =>
+        {
+            try { await body(); done.SetResult(true); }
+            catch (Exception exception) { done.SetException(exception); }
+        }, null);
+        Assert.True(done.Task.Wait(TimeSpan.FromMinutes(3)), "The window test did not finish.");
+    }
+
+    /// <summary>Acts once on the first open form of type T, for example a modal dialog.</summary>
+    public static void When<T>(Action<T> act) where T : Form
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<T>().FirstOrDefault(form => form.Visible) is not { } form) return;
+            timer.Dispose();
+            act(form);
+        };
+        timer.Start();
+    }
+
+    public static IEnumerable<Control> All(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
+
+    public static T Find<T>(Control root, string text) where T : Control =>
+        All(root).OfType<T>().Single(control => control.Text == text);
+
+    public static void Press(Control root, string text) => Find<Button>(root, text).PerformClick();
+}
