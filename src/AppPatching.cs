@@ -351,6 +351,7 @@ internal sealed partial class MainWindow
         var stop = false;
         var results = new List<string>();
         var restart = false;
+        var processed = 0;
         UpdateProgressWindow? progressWindow = null;
         using (progressWindow = new UpdateProgressWindow(selected.Count, () => { stop = true; progressWindow?.StopAfterCurrent(); }))
         {
@@ -378,6 +379,7 @@ internal sealed partial class MainWindow
                         result = new AppUpdateResult("Update didn’t start", error.Message);
                     }
                     progressWindow.CompleteApp();
+                    processed++;
                     results.Add($"{target.App.Name}: {result.Title}. {result.Detail}");
                     restart |= result.RestartRequired;
                     stop |= result.NoFurtherUpdateNow;
@@ -392,8 +394,8 @@ internal sealed partial class MainWindow
                 progressWindow.Dismiss();
             }
         }
-        if (results.Count < selected.Count && !results.Any(line => line.StartsWith("No app", StringComparison.Ordinal)))
-            results.Add($"{selected.Count - results.Count} selected updates were not started.");
+        if (stop && processed < selected.Count)
+            results.Add($"{selected.Count - processed} selected updates were not started.");
         if (restart) results.Add("Restart Windows to finish the updates.");
         MessageBox.Show(this, string.Join(Environment.NewLine + Environment.NewLine, results), "App update results",
             MessageBoxButtons.OK, MessageBoxIcon.Information);

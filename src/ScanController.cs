@@ -43,7 +43,8 @@ internal sealed partial class MainWindow
         var options = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, Margin = new Padding(0, 0, 0, 8) };
         if (!WindowsChecks.DeepAvailable)
         {
-            deep.Checked = deep.Enabled = false;
+            // Left checked, so the scan's Coverage explains why the deep checks were skipped.
+            deep.Enabled = false;
             deep.Text = "Deep assessment (needs " + WindowsChecks.DeepRequirement + ")";
         }
         options.Controls.AddRange([windowsUpdates, appAdvisories, appUpdates, deep, refreshAdvisories, chooseLockfile, lockfile]);
@@ -83,23 +84,27 @@ internal sealed partial class MainWindow
         using var progressWindow = new ScanProgressWindow(ScanProgress.Plan(options), cancellation.Cancel);
         scanButton.Enabled = false;
         progressWindow.Show(this);
+        ScanReport? scanned = null;
+        string? failure = null;
         try
         {
-            ShowReport(await engine.RunAsync(options, new Progress<ScanProgress>(progressWindow.Report), cancellation.Token));
+            scanned = await engine.RunAsync(options, new Progress<ScanProgress>(progressWindow.Report), cancellation.Token);
         }
         catch (Exception) when (cancellation.IsCancellationRequested)
         {
         }
         catch (Exception error)
         {
-            progressWindow.Dismiss();
-            MessageBox.Show(this, error.Message, "The scan could not finish", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            failure = error.Message;
         }
         finally
         {
             progressWindow.Dismiss();
             scanButton.Enabled = true;
         }
+        if (scanned is not null) ShowReport(scanned);
+        else if (failure is not null)
+            MessageBox.Show(this, failure, "The scan could not finish", MessageBoxButtons.OK, MessageBoxIcon.Warning);
     }
 
     internal void ShowReport(ScanReport scanned)
