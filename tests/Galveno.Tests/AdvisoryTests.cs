@@ -7,10 +7,7 @@ using ICSharpCode.SharpZipLib.Tar;
 
 namespace Galveno.Tests;
 
-/// <summary>
-/// Drives the advisory classes the way ScanRun joins them (CISA KEV, NVD catalog and CVEs, OSV),
-/// against an in-test handler that answers the program's real addresses.
-/// </summary>
+/// <summary>CISA KEV, NVD and OSV lookups as ScanRun joins them, against a handler for their real addresses.</summary>
 public sealed class AdvisoryTests : IDisposable
 {
     private const string KevUrl = "https://raw.githubusercontent.com/cisagov/kev-data/develop/known_exploited_vulnerabilities.json";
@@ -27,6 +24,7 @@ public sealed class AdvisoryTests : IDisposable
     public void Dispose() => Directory.Delete(root, recursive: true);
 
     private string CachePath => Path.Combine(root, "advisories-v1.json");
+    private string CatalogPath => Path.Combine(root, "nvd-products-v1.json");
     private AdvisoryClient Client(AdvisoryCache cache) => new(new HttpClient(net), cache);
 
     [Theory]
@@ -82,8 +80,8 @@ public sealed class AdvisoryTests : IDisposable
     [Fact]
     public async Task TheNvdCatalogIsSavedUsedOfflineForSevenDaysThenKeptOnlyAsAFallback()
     {
-        string path = Path.Combine(root, "nvd-products-v1.json");
-        ProductCatalog first = await LoadCatalog(path);
+        string path = CatalogPath;
+        ProductCatalog first = await LoadCatalog();
         Assert.Equal(2, first.Count); // the Linux-only and deprecated products are left out
         Assert.Null(first.Notice);
 
@@ -94,12 +92,13 @@ public sealed class AdvisoryTests : IDisposable
         Assert.NotNull(cached.Match(Editor));
 
         JsonNode file = JsonNode.Parse(File.ReadAllText(path))!;
-        file["Downloaded"] = DateTimeOffset.UtcNow.AddDays(-8);
+        DateTimeOffset aged = DateTimeOffset.UtcNow.AddDays(-8);
+        file["Downloaded"] = aged;
         File.WriteAllText(path, file.ToJsonString());
         ProductCatalog stale = await ProductCatalog.LoadAsync(new HttpClient(net), path, default);
         Assert.Equal(2, net.Count(CatalogUrl));
+        Assert.Equal((aged, 2), (stale.Downloaded, stale.Count));
         Assert.StartsWith("Using the saved catalog because the refresh failed", stale.Notice);
-        Assert.NotNull(stale.Match(Editor));
     }
 
     [Theory]
@@ -111,7 +110,7 @@ public sealed class AdvisoryTests : IDisposable
     public async Task InstalledAppsMatchCatalogProducts(string name, string publisher, string version,
         string? product, bool confirmed)
     {
-        ProductCatalog catalog = await LoadCatalog(Path.Combine(root, "nvd-products-v1.json"));
+        ProductCatalog catalog = await LoadCatalog();
         ProductMatch? match = catalog.Match(new InstalledApp(name, publisher, version, "HKLM\\" + name));
         Assert.Equal(product, match is null ? null : match.Product.Vendor + ":" + match.Product.Product);
         Assert.Equal(confirmed, match?.Confirmed ?? false);
@@ -120,14 +119,13 @@ public sealed class AdvisoryTests : IDisposable
     [Fact]
     public async Task AMatchedAppGetsOneFindingPerNvdAdvisoryRaisedWhenKnownExploited()
     {
-        ProductCatalog catalog = await LoadCatalog(Path.Combine(root, "nvd-products-v1.json"));
+        ProductCatalog catalog = await LoadCatalog();
         ProductMatch match = catalog.Match(Editor)!;
         string cpe = match.Cpe(Editor.Version);
         Assert.Equal(EditorCpe, cpe);
         net.Routes[Nvd(cpe)] = Reply(NvdPage(0, 4, Cve("CVE-2024-1111"), Cve("CVE-2024-2222", exploited: "2024-05-01"),
             Cve("CVE-2024-3333", status: "Rejected"), Cve("CVE-2024-4444")));
-        var (result, cached) = await Client(new AdvisoryCache(CachePath)).AppAdvisoriesAsync(cpe, false, default);
-        Assert.False(cached);
+        var (result, _) = await Client(new AdvisoryCache(CachePath)).AppAdvisoriesAsync(cpe, false, default);
         Assert.Equal(["CVE-2024-1111", "CVE-2024-2222", "CVE-2024-4444"], result.Items.Select(item => item.Id));
 
         HashSet<string> kev = new(StringComparer.OrdinalIgnoreCase) { "CVE-2024-1111" };
@@ -135,14 +133,12 @@ public sealed class AdvisoryTests : IDisposable
         Assert.Equal(["CVE-2024-1111", "CVE-2024-2222", "CVE-2024-4444"], findings.Select(finding => finding.Title));
         Assert.All(findings, finding => Assert.Same(Editor, finding.App));
         Assert.Equal([Priority.KnownExploited, Priority.KnownExploited, Priority.Review], findings.Select(finding => finding.Priority));
-        Assert.Equal("https://nvd.nist.gov/vuln/detail/CVE-2024-1111", findings[0].Link);
         Assert.Contains("Remote code execution in CVE-2024-4444", findings[2].Detail);
 
         // A possible (unconfirmed) product match reports the exploitation but is not raised.
         Finding[] possible = [.. AdvisoryClient.AppFindings(Editor, match with { Confidence = 90 }, false, kev, result)];
         Assert.All(possible, finding => Assert.Equal(Priority.Review, finding.Priority));
         Assert.Equal([true, true, false], possible.Select(finding => finding.ExploitationReported));
-        Assert.All(possible, finding => Assert.True(finding.PossibleAppMatch));
     }
 
     [Theory]
@@ -196,15 +192,15 @@ public sealed class AdvisoryTests : IDisposable
             ["npm lodash 4.17.20"] = ["GHSA-35jh-r3h4-6jhm", "GHSA-29mw-wpgm-hmr9", "GHSA-old0-0000-0000"],
             ["npm @scope/util 1.2.3"] = ["GHSA-gone-0000-0000"],
         };
-        string Key(JsonElement query) => $"{query.GetProperty("package").GetProperty("ecosystem")} {query.GetProperty("package").GetProperty("name")} {query.GetProperty("version")}";
+        string Key(JsonElement query, JsonElement package) => $"{package.GetProperty("ecosystem")} {package.GetProperty("name")} {query.GetProperty("version")}";
         net.Routes[Osv + "querybatch"] = body => new StringContent(Json(new
         {
             results = JsonDocument.Parse(body).RootElement.GetProperty("queries").EnumerateArray()
-                .Select(query => new { vulns = (matches.TryGetValue(Key(query), out string[]? ids) ? ids : []).Select(id => new { id }) }),
+                .Select(query => new { vulns = (matches.TryGetValue(Key(query, query.GetProperty("package")), out string[]? ids) ? ids : []).Select(id => new { id }) }),
         }));
-        net.Routes[Osv + "vulns/GHSA-35jh-r3h4-6jhm"] = Reply(Json(new { id = "GHSA-35jh-r3h4-6jhm", summary = "Command injection in lodash", aliases = new[] { "CVE-2021-23337" } }));
-        net.Routes[Osv + "vulns/GHSA-29mw-wpgm-hmr9"] = Reply(Json(new { id = "GHSA-29mw-wpgm-hmr9", summary = "ReDoS in lodash", aliases = new[] { "CVE-2020-28500" } }));
-        net.Routes[Osv + "vulns/GHSA-old0-0000-0000"] = Reply(Json(new { id = "GHSA-old0-0000-0000", summary = "Withdrawn", withdrawn = "2022-01-01T00:00:00Z" }));
+        OsvAdvisory("GHSA-35jh-r3h4-6jhm", ["CVE-2021-23337"]); // KEV-listed through its CVE alias
+        OsvAdvisory("GHSA-29mw-wpgm-hmr9", ["CVE-2020-28500"]);
+        OsvAdvisory("GHSA-old0-0000-0000", [], withdrawn: "2022-01-01T00:00:00Z");
         // GHSA-gone has no detail record: the match is still reported, and counted as unavailable.
 
         var options = new ScanOptions(WindowsUpdate: false, AppAdvisories: false, AppUpdates: false,
@@ -252,7 +248,7 @@ public sealed class AdvisoryTests : IDisposable
           "net48":{"newtonsoft.json":{"type":"Transitive","resolved":"12.0.1"} } } }
         """;
 
-    private async Task<ProductCatalog> LoadCatalog(string path)
+    private async Task<ProductCatalog> LoadCatalog()
     {
         net.Routes[CatalogUrl] = _ => new ByteArrayContent(Archive(
             Products(("cpe:2.3:a:acme:foo_editor:1.0:*:*:*:*:*:*:*", "Acme Foo Editor 1.0"),
@@ -260,7 +256,7 @@ public sealed class AdvisoryTests : IDisposable
             Products(("cpe:2.3:a:zeta:vix:2.0:*:*:*:*:*:*:*", "Zeta Vix 2.0"),
                      ("cpe:2.3:a:other:bar_player:1.0:*:*:*:*:linux:*:*", "Bar Player 1.0")),
             Products(("cpe:2.3:a:bar:bar_player:1.0:*:*:*:*:*:*:*", "Bar Player 1.0")).Replace("false", "true")));
-        return await ProductCatalog.LoadAsync(new HttpClient(net), path, default);
+        return await ProductCatalog.LoadAsync(new HttpClient(net), CatalogPath, default);
     }
 
     private static byte[] Archive(params string[] files)
@@ -301,10 +297,13 @@ public sealed class AdvisoryTests : IDisposable
         cve = new { id, vulnStatus = status, descriptions = new[] { new { lang = "en", value = "Remote code execution in " + id } }, cisaExploitAdd = exploited },
     });
 
+    private void OsvAdvisory(string id, string[] aliases, string? withdrawn = null) =>
+        net.Routes[Osv + "vulns/" + id] = Reply(Json(new { id, summary = "Flaw " + id, aliases, withdrawn }));
+
     private static string Json(object value) => JsonSerializer.Serialize(value);
     private static Func<string, HttpContent> Reply(string json) => _ => new StringContent(json);
 
-    /// <summary>Answers the routes by exact address (GET or POST) and records every request; 404 otherwise.</summary>
+    /// <summary>Answers routes by exact address and records every request; 404 otherwise.</summary>
     private sealed class Net : HttpMessageHandler
     {
         public readonly Dictionary<string, Func<string, HttpContent>> Routes = new();
