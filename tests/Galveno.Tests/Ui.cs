@@ -9,6 +9,9 @@ namespace Galveno.Tests;
 /// </summary>
 internal static class Ui
 {
+    // WinGetClient and the caches fix their paths on first use, so the stand-ins come first.
+    static Ui() => StandIns.Ensure();
+
     // Mono's Windows Forms serves one message loop thread, so every window test runs on this one.
     private static readonly Lazy<SynchronizationContext> Loop = new(() =>
     {
@@ -45,6 +48,19 @@ internal static class Ui
         timer.Tick += (_, _) =>
         {
             if (Application.OpenForms.OfType<T>().FirstOrDefault(form => form.Visible) is not { } form) return;
+            timer.Dispose();
+            act(form);
+        };
+        timer.Start();
+    }
+
+    /// <summary>Acts once on the first open form with this caption, such as a MessageBox.</summary>
+    public static void When(string caption, Action<Form> act)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Visible && form.Text == caption) is not { } form) return;
             timer.Dispose();
             act(form);
         };
