@@ -40,40 +40,50 @@ internal static class AppTheme
         Color.FromArgb(74, 79, 87), Color.FromArgb(76, 160, 255), Color.FromArgb(110, 178, 255),
         Color.FromArgb(140, 192, 255), Color.FromArgb(48, 51, 56), Color.FromArgb(120, 125, 133));
 
-    public static SystemColorMode Current { get; set; } = SystemColorMode.System;
+    private static SystemColorMode current = SystemColorMode.System;
+    private static Palette palette = WindowsUsesLightTheme() ? Light : Dark;
 
-    private static Palette Colors => Current switch
+    /// <summary>Setting it picks the palette, reading Windows' theme once for System.</summary>
+    public static SystemColorMode Current
     {
-        SystemColorMode.Dark => Dark,
-        SystemColorMode.Classic => Light,
-        _ => WindowsUsesLightTheme() ? Light : Dark,
-    };
+        get => current;
+        set
+        {
+            current = value;
+            palette = value switch
+            {
+                SystemColorMode.Dark => Dark,
+                SystemColorMode.Classic => Light,
+                _ => WindowsUsesLightTheme() ? Light : Dark,
+            };
+        }
+    }
 
-    public static Color Surface => Colors.Surface;
-    public static Color Ink => Colors.Ink;
-    public static Color ProgressTrack => Colors.Track;
-    public static Color ProgressFill => Colors.Fill;
-    public static Color Urgent => Colors.Urgent;
-    public static Color SelectionText => Colors.SelectionText;
-    public static Color Group => Colors.Group;
+    public static Color Surface => palette.Surface;
+    public static Color Ink => palette.Ink;
+    public static Color ProgressTrack => palette.Track;
+    public static Color ProgressFill => palette.Fill;
+    public static Color Urgent => palette.Urgent;
+    public static Color SelectionText => palette.SelectionText;
+    public static Color Group => palette.Group;
 
     public static Color ButtonFill(bool enabled, bool primary, bool hover, bool pressed)
     {
-        var colors = Colors;
+        var colors = palette;
         if (!enabled) return colors.Disabled;
         if (primary) return pressed ? colors.PrimaryPressed : hover ? colors.PrimaryHover : colors.Primary;
         return pressed ? colors.ButtonPressed : hover ? colors.ButtonHover : colors.Button;
     }
 
     public static Color ButtonText(bool enabled, bool primary) =>
-        !enabled ? Colors.DisabledText : primary ? Color.White : Colors.Ink;
+        !enabled ? palette.DisabledText : primary ? Color.White : palette.Ink;
 
-    public static Color ButtonBorder(bool hover) => hover ? Colors.Fill : Colors.Border;
+    public static Color ButtonBorder(bool hover) => hover ? palette.Fill : palette.Border;
 
     /// <summary>Colours the control and everything inside it.</summary>
     public static void Apply(Control control)
     {
-        var colors = Colors;
+        var colors = palette;
         switch (control)
         {
             case ThemedButton button:
