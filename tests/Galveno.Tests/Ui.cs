@@ -41,26 +41,16 @@ internal static class Ui
         Assert.True(done.Task.Wait(TimeSpan.FromMinutes(3)), "The window test did not finish.");
     }
 
-    /// <summary>Acts once on the first open form of type T, for example a modal dialog.</summary>
-    public static void When<T>(Action<T> act) where T : Form
+    /// <summary>
+    /// Acts once on the first open form of type T (with this caption, when given), for example a
+    /// modal dialog or a MessageBox.
+    /// </summary>
+    public static void When<T>(Action<T> act, string? caption = null) where T : Form
     {
         var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (_, _) =>
         {
-            if (Application.OpenForms.OfType<T>().FirstOrDefault(form => form.Visible) is not { } form) return;
-            timer.Dispose();
-            act(form);
-        };
-        timer.Start();
-    }
-
-    /// <summary>Acts once on the first open form with this caption, such as a MessageBox.</summary>
-    public static void When(string caption, Action<Form> act)
-    {
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
-        {
-            if (Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Visible && form.Text == caption) is not { } form) return;
+            if (Application.OpenForms.OfType<T>().FirstOrDefault(form => form.Visible && (caption is null || form.Text == caption)) is not { } form) return;
             timer.Dispose();
             act(form);
         };

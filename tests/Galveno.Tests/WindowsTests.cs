@@ -241,11 +241,11 @@ public sealed class WindowsTests : IDisposable
             };
             watch.Start();
             // Under Mono a MessageBox is a Form that keeps its text in msgbox_text.
-            Ui.When("App update results", box =>
+            Ui.When<Form>(box =>
             {
                 results = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(box);
                 box.Close();
-            });
+            }, "App update results");
             await window.UpdateAppsAsync(selected);
         });
         return (approve, offered, seen, results);
