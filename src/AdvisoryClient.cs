@@ -182,8 +182,8 @@ internal sealed class AdvisoryClient(HttpClient http, AdvisoryCache cache)
         foreach (NvdAdvisory item in result.Items)
         {
             // An advisory counts as known-exploited if it is in the KEV catalog or NVD carries a
-            // CISA exploit date. It is raised to Important only when the product match is also
-            // confirmed.
+            // CISA exploit date. It is raised to Known exploited only when the product match is also
+            // confirmed; otherwise it stays for review.
             bool known = kev.Contains(item.Id) || item.KnownExploited;
             yield return new Finding(
                 known && match.Confirmed ? Priority.KnownExploited : Priority.Review,

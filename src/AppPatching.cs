@@ -309,20 +309,21 @@ internal static partial class WinGetClient
 /// <summary>The App updates page and the approved WinGet updates, one app at a time.</summary>
 internal sealed partial class MainWindow
 {
+    private readonly Button updateSelected = ControlFactory.CreateButton("Update selected", primary: true);
+    private readonly Button updateAll = ControlFactory.CreateButton("Update all");
+
     private void CreateUpdatesPage()
     {
         updateGrid.ReadOnly = false;
         updateGrid.Columns.Add(new DataGridViewCheckBoxColumn { HeaderText = "Update", FillWeight = 12 });
         AddColumns(updateGrid, "App", "Installed", "Available", "WinGet package");
         foreach (DataGridViewColumn column in updateGrid.Columns) column.ReadOnly = column.Index != 0;
-        var selected = ControlFactory.CreateButton("Update selected", primary: true);
-        var all = ControlFactory.CreateButton("Update all");
-        selected.Click += async (_, _) => await UpdateAppsAsync(updateGrid.Rows.Cast<DataGridViewRow>()
+        updateSelected.Click += async (_, _) => await UpdateAppsAsync(updateGrid.Rows.Cast<DataGridViewRow>()
             .Where(row => row.Cells[0].Value is true).Select(row => (AppUpdate)row.Tag).ToArray());
-        all.Click += async (_, _) => await UpdateAppsAsync(report?.Updates ?? []);
+        updateAll.Click += async (_, _) => await UpdateAppsAsync(report?.Updates ?? []);
         var actions = ControlFactory.CreateFlow();
         actions.Dock = DockStyle.Bottom;
-        actions.Controls.AddRange([selected, all]);
+        actions.Controls.AddRange([updateSelected, updateAll]);
         updatesPage.Controls.Add(updateGrid);
         updatesPage.Controls.Add(actions);
     }
@@ -356,6 +357,7 @@ internal sealed partial class MainWindow
         using (progressWindow = new UpdateProgressWindow(selected.Count, () => { stop = true; progressWindow?.StopAfterCurrent(); }))
         {
             progressWindow.Show(this);
+            EnableUpdates(false);
             try
             {
                 if (restorePoint)
@@ -392,6 +394,7 @@ internal sealed partial class MainWindow
             finally
             {
                 progressWindow.Dismiss();
+                EnableUpdates(true);
             }
         }
         if (stop && processed < selected.Count)
@@ -399,5 +402,11 @@ internal sealed partial class MainWindow
         if (restart) results.Add("Restart Windows to finish the updates.");
         MessageBox.Show(this, string.Join(Environment.NewLine + Environment.NewLine, results), "App update results",
             MessageBoxButtons.OK, MessageBoxIcon.Information);
+    }
+
+    /// <summary>One batch at a time: the update buttons are off while a batch runs.</summary>
+    private void EnableUpdates(bool enabled)
+    {
+        foreach (var button in new[] { updateSelected, updateAll, updateHere }) button.Enabled = enabled;
     }
 }

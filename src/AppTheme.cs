@@ -97,8 +97,6 @@ internal static class AppTheme
                 grid.DefaultCellStyle.SelectionBackColor = colors.Selection;
                 grid.DefaultCellStyle.SelectionForeColor = colors.SelectionText;
                 grid.GridColor = colors.Border;
-                foreach (DataGridViewRow row in grid.Rows)
-                    if (row.Tag is FindingRow { IsGroup: true }) row.DefaultCellStyle.BackColor = colors.Group;
                 break;
             case TextBoxBase text:
                 text.BackColor = colors.Surface;

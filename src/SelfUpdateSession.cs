@@ -261,7 +261,10 @@ internal sealed class SelfUpdateSession : IDisposable
 
     private void EnsureActive()
     {
-        if (disposed) throw new ObjectDisposedException(nameof(SelfUpdateSession));
+        if (disposed)
+        {
+            throw new ObjectDisposedException(nameof(SelfUpdateSession));
+        }
         if (launched)
         {
             throw new InvalidOperationException("The GALVENO installer has already been started.");

@@ -12,13 +12,6 @@ namespace Galveno;
 /// </summary>
 internal static class SignedUpdateFeed
 {
-    /// <summary>
-    /// A release lists one package per Windows architecture, so a handful is plenty.
-    /// </summary>
-    private const int MaxArtifacts = 8;
-
-    private static readonly JsonDocumentOptions Parsing = new() { MaxDepth = 8 };
-
     // Both forms must name their offset. A time without one would be read as local time.
     private static readonly string[] TimeFormats =
         ["yyyy-MM-dd'T'HH:mm:ss.FFFFFFF'Z'", "yyyy-MM-dd'T'HH:mm:ss.FFFFFFFzzz"];
@@ -28,17 +21,17 @@ internal static class SignedUpdateFeed
     {
         try
         {
-            using var outer = JsonDocument.Parse(envelope, Parsing);
-            var keyId = RequireString(outer.RootElement, "keyId", 64);
-            var release = Convert.FromBase64String(RequireString(outer.RootElement, "release", 131072));
-            var signature = Convert.FromBase64String(RequireString(outer.RootElement, "signature", 256));
+            using var outer = JsonDocument.Parse(envelope);
+            var keyId = RequireString(outer.RootElement, "keyId");
+            var release = Convert.FromBase64String(RequireString(outer.RootElement, "release"));
+            var signature = Convert.FromBase64String(RequireString(outer.RootElement, "signature"));
             if (!trustedKeys.TryGetValue(keyId, out var trustedKey))
             {
                 throw new InvalidDataException("The update is signed with an unknown key.");
             }
             // Nothing inside the release is read before its signature has been checked.
             VerifySignature(trustedKey, release, signature);
-            using var inner = JsonDocument.Parse(release, Parsing);
+            using var inner = JsonDocument.Parse(release);
             return ReadRelease(inner.RootElement, feed, now);
         }
         catch (Exception exception) when (exception is JsonException or FormatException)
@@ -90,33 +83,32 @@ internal static class SignedUpdateFeed
     {
         // AbsoluteUri is canonical, so case differences in scheme or host do not matter while
         // any other difference does. A release signed for another feed cannot be replayed here.
-        if (!Uri.TryCreate(RequireString(release, "feed", 2048), UriKind.Absolute, out var signedFeed) ||
+        if (!Uri.TryCreate(RequireString(release, "feed"), UriKind.Absolute, out var signedFeed) ||
             signedFeed.AbsoluteUri != feed.AbsoluteUri)
         {
             throw new InvalidDataException("The signed release belongs to a different update feed.");
         }
-        var text = RequireString(release, "expiresAt", 64);
+        var text = RequireString(release, "expiresAt");
         if (!DateTimeOffset.TryParseExact(text, TimeFormats, CultureInfo.InvariantCulture,
                                           DateTimeStyles.AssumeUniversal, out var expiresAt))
         {
             throw new InvalidDataException("The signed release has no valid expiry time.");
         }
         EnsureUnexpired(expiresAt, now);
-        var version = ReleaseVersion.Parse(RequireString(release, "version", 128));
+        var version = ReleaseVersion.Parse(RequireString(release, "version"));
 
         if (!release.TryGetProperty("artifacts", out var list) || list.ValueKind != JsonValueKind.Array ||
-            list.GetArrayLength() is 0 or > MaxArtifacts)
+            list.GetArrayLength() == 0)
         {
-            throw new InvalidDataException(
-                $"The signed release must list between 1 and {MaxArtifacts} packages.");
+            throw new InvalidDataException("The signed release lists no packages.");
         }
         return new(version, expiresAt, list.EnumerateArray().Select(ReadArtifact).ToArray());
     }
 
     private static UpdateArtifact ReadArtifact(JsonElement item)
     {
-        var target = RequireString(item, "target", 32);
-        if (!Uri.TryCreate(RequireString(item, "url", 2048), UriKind.Absolute, out var url) ||
+        var target = RequireString(item, "target");
+        if (!Uri.TryCreate(RequireString(item, "url"), UriKind.Absolute, out var url) ||
             url.Scheme != Uri.UriSchemeHttps || url.UserInfo.Length != 0)
         {
             throw new InvalidDataException("The update package address must be a plain HTTPS URL.");
@@ -127,7 +119,7 @@ internal static class SignedUpdateFeed
             throw new InvalidDataException("The signed update information has no valid \"isInstaller\" field.");
         }
         var isInstaller = flag.GetBoolean();
-        var filename = RequireString(item, "filename", 128);
+        var filename = RequireString(item, "filename");
         // Installers are started by extension, so only .msi and .exe qualify.
         if (!IsPlainFileName(filename) || isInstaller &&
             !filename.EndsWith(".msi", StringComparison.OrdinalIgnoreCase) &&
@@ -140,7 +132,7 @@ internal static class SignedUpdateFeed
         {
             throw new InvalidDataException("The update package size is not valid.");
         }
-        var sha256 = RequireString(item, "sha256", 128);
+        var sha256 = RequireString(item, "sha256");
         if (sha256.Length != 64 || !sha256.All(IsHexDigit))
         {
             throw new InvalidDataException("The update package digest is not a SHA-256 value.");
@@ -149,13 +141,12 @@ internal static class SignedUpdateFeed
         return new(target, url, filename, sizeBytes, isInstaller, sha256.ToLowerInvariant());
     }
 
-    private static string RequireString(JsonElement item, string name, int maxLength)
+    private static string RequireString(JsonElement item, string name)
     {
         if (item.ValueKind != JsonValueKind.Object ||
             !item.TryGetProperty(name, out var property) ||
             property.ValueKind != JsonValueKind.String ||
-            property.GetString() is not { Length: > 0 } value ||
-            value.Length > maxLength)
+            property.GetString() is not { Length: > 0 } value)
         {
             throw new InvalidDataException($"The signed update information has no valid \"{name}\" field.");
         }

@@ -14,10 +14,6 @@ internal sealed class StagedInstaller : IDisposable
 
     public StagedInstaller(string stagingRoot, string filename)
     {
-        if (filename.Length == 0 || Path.GetFileName(filename) != filename)
-        {
-            throw new ArgumentException("The installer name must be a plain file name.", nameof(filename));
-        }
         // A random folder per download, so an earlier or concurrent download never shares or
         // reuses this file.
         directory = Path.Combine(Path.GetFullPath(stagingRoot), Guid.NewGuid().ToString("N"));

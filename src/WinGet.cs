@@ -36,8 +36,7 @@ internal static class WinGetExitCodes
     {
         0x00000000 => new(
             "Completed",
-            "The update finished successfully.",
-            RestartRequired: true),
+            "The update finished successfully."),
 
         1223 or 1602 or 0x800704C7 or 0x80070642 or 0x8A150005 => new(
             "Cancelled",

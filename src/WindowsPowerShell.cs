@@ -85,12 +85,13 @@ internal static class WindowsPowerShell
 
     /// <summary>
     /// The script goes as -EncodedCommand (UTF-16LE, base64), so its quotes and line breaks
-    /// reach PowerShell unchanged.
+    /// reach PowerShell unchanged. It first sets the output to UTF-8, which ReadJsonAsync reads.
     /// </summary>
     private static ProcessStartInfo StartInfo(string script)
     {
+        script = "[Console]::OutputEncoding = [Text.Encoding]::UTF8" + Environment.NewLine + script;
         var start = new ProcessStartInfo(Exe) { UseShellExecute = false };
-        foreach (var argument in new[] { "-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass",
+        foreach (var argument in new[] { "-NoProfile", "-NonInteractive",
                      "-EncodedCommand", Convert.ToBase64String(Encoding.Unicode.GetBytes(script)) })
             start.ArgumentList.Add(argument);
         return start;

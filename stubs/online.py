@@ -7,7 +7,6 @@ import argparse
 import base64
 import datetime
 import gzip
-import hashlib
 import io
 import json
 import os
@@ -160,8 +159,6 @@ class Handler(BaseHTTPRequestHandler):
                 return routes[method, host, url.path](url)
             if method == "GET" and host == "api.osv.dev" and url.path.startswith("/v1/vulns/"):
                 return self.osv_vuln(unquote(url.path[len("/v1/vulns/"):]))
-            if method == "GET" and host == "updates.example" and url.path.startswith(DOWNLOADS):
-                return self.artifact(url.path[len(DOWNLOADS):])
             self.send(404, {"message": "Not found"})
         except (KeyError, ValueError, TypeError, AttributeError) as error:
             self.send(400, {"message": "Bad request: %s" % error})
@@ -229,7 +226,6 @@ class Handler(BaseHTTPRequestHandler):
     def update_feed(self, url):
         """A release signed now with the start command's throwaway key, not the approved one."""
         release = data("release.json")
-        content = release["content"].encode("utf-8")
         expires = datetime.datetime.now(datetime.timezone.utc) + datetime.timedelta(
             days=release["validDays"])
         body = json.dumps({"feed": FEED, "version": release["version"],
@@ -238,8 +234,8 @@ class Handler(BaseHTTPRequestHandler):
                                           "url": "https://updates.example" + DOWNLOADS
                                                  + release["filename"],
                                           "filename": release["filename"],
-                                          "sizeBytes": len(content),
-                                          "sha256": hashlib.sha256(content).hexdigest(),
+                                          "sizeBytes": release["sizeBytes"],
+                                          "sha256": release["sha256"],
                                           "isInstaller": True}]},
                           separators=(",", ":")).encode("utf-8")
         signature = subprocess.run(["openssl", "dgst", "-sha256", "-sign", self.signing_key],
@@ -247,12 +243,6 @@ class Handler(BaseHTTPRequestHandler):
         self.send(200, {"keyId": "galveno-release-1",
                         "release": base64.b64encode(body).decode("ascii"),
                         "signature": base64.b64encode(signature).decode("ascii")})
-
-    def artifact(self, filename):
-        release = data("release.json")
-        if filename != release["filename"]:
-            return self.send(404, {"message": "Not found"})
-        self.send(200, release["content"].encode("utf-8"), "application/octet-stream")
 
 
 def main():

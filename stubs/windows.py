@@ -1,6 +1,7 @@
 #!/usr/bin/env python3
-# Stand-in for a Windows PC's registry: `windows.py seed` writes the Windows build and the
-# installed apps from stubs/windows.json into Mono's emulated registry. Not a real Windows tool.
+# Stand-in for a Windows PC's registry: `windows.py seed` replaces the Windows build and the
+# installed apps in Mono's emulated registry with those of stubs/windows.json. Not a real
+# Windows tool.
 import os
 import shutil
 import sys
@@ -11,25 +12,24 @@ import common  # noqa: E402
 
 
 def seed():
+    """Replaces the emulated build values and Uninstall entries with stubs/windows.json's."""
     data = common.load("windows.json")
-    if "build" in data:
-        # Read by WindowsInventory.ReadBuild; other values of this key are kept.
-        key = common.hklm(r"SOFTWARE\Microsoft\Windows NT\CurrentVersion")
-        values = common.read_values(key)
-        build = data["build"]
-        for name in ("DisplayVersion", "CurrentBuildNumber"):
-            if name in build:
-                values[name] = ("string", str(build[name]))
-        if "UBR" in build:
-            values["UBR"] = ("int", int(build["UBR"]))
-        common.write_values(key, values)
+    build = data.get("build", {})
+    # Read by WindowsInventory.ReadBuild; other values of this key are kept.
+    key = common.hklm(r"SOFTWARE\Microsoft\Windows NT\CurrentVersion")
+    values = common.read_values(key)
+    for name in ("DisplayVersion", "CurrentBuildNumber", "UBR"):
+        values.pop(name, None)
+        if name in build:
+            values[name] = ("int", int(build[name])) if name == "UBR" else ("string", str(build[name]))
+    common.write_values(key, values)
     # Apps go under HKCU only: Mono ignores RegistryView, so HKLM entries would be read twice.
+    shutil.rmtree(common.hkcu(common.UNINSTALL), ignore_errors=True)
     for app in data.get("apps", []):
-        key = common.hkcu(common.UNINSTALL + "\\" + app["key"])
-        shutil.rmtree(key, ignore_errors=True)
-        common.write_values(key, {name: ("string", str(app[name]))
-                                  for name in ("DisplayName", "Publisher", "DisplayVersion")
-                                  if name in app})
+        common.write_values(common.hkcu(common.UNINSTALL + "\\" + app["key"]),
+                            {name: ("string", str(app[name]))
+                             for name in ("DisplayName", "Publisher", "DisplayVersion")
+                             if name in app})
 
 
 if __name__ == "__main__":

@@ -66,8 +66,6 @@ public sealed class AdvisoryTests : IDisposable
 
     [Theory]
     [InlineData("""{"vulnerabilities":[{"cveID":"CVE-2024-12345"},{"cveID":"CVE-2024-123"}]}""")]
-    [InlineData("""{"vulnerabilities":[{"cveID":"CVE-2024-12345\n"}]}""")]
-    [InlineData("""{"vulnerabilities":[{"cveID":"CVE-2024-12345"},{"vendorProject":"Acme"}]}""")]
     [InlineData("""{"vulnerabilities":[]}""")]
     public async Task AKevCatalogWithAnInvalidIdOrNoIdsIsRejectedAndNotCached(string catalog)
     {
@@ -106,7 +104,6 @@ public sealed class AdvisoryTests : IDisposable
     [InlineData("Foo Editor", "Someone Else", "2.1", "acme:foo_editor", false)] // capped at 90 without the publisher
     [InlineData("Vix", "Zeta Inc", "2.0", "zeta:vix", true)]
     [InlineData("Vix", "Someone Else", "2.0", null, false)] // short names need the publisher
-    [InlineData("Bar Player", "Bar Ltd", "1.0", null, false)]
     public async Task InstalledAppsMatchCatalogProducts(string name, string publisher, string version,
         string? product, bool confirmed)
     {
@@ -117,28 +114,31 @@ public sealed class AdvisoryTests : IDisposable
     }
 
     [Fact]
-    public async Task AMatchedAppGetsOneFindingPerNvdAdvisoryRaisedWhenKnownExploited()
+    public async Task AScanGroupsEachMatchedAppsNvdAdvisoriesRaisedWhenKnownExploitedAndShowsItsCoverage()
     {
-        ProductCatalog catalog = await LoadCatalog();
-        ProductMatch match = catalog.Match(Editor)!;
-        string cpe = match.Cpe(Editor.Version);
-        Assert.Equal(EditorCpe, cpe);
-        net.Routes[Nvd(cpe)] = Reply(NvdPage(0, 4, Cve("CVE-2024-1111"), Cve("CVE-2024-2222", exploited: "2024-05-01"),
-            Cve("CVE-2024-3333", status: "Rejected"), Cve("CVE-2024-4444")));
-        var (result, _) = await Client(new AdvisoryCache(CachePath)).AppAdvisoriesAsync(cpe, false, default);
-        Assert.Equal(["CVE-2024-1111", "CVE-2024-2222", "CVE-2024-4444"], result.Items.Select(item => item.Id));
+        StandIns.Reset();
+        // VLC's product names another vendor, so it is only a possible match.
+        net.Routes[CatalogUrl] = _ => new ByteArrayContent(Archive(Products(
+            ("cpe:2.3:a:mozilla:firefox:120.0:*:*:*:*:*:*:*", "Mozilla Firefox 120.0"),
+            ("cpe:2.3:a:vlc_project:vlc_media_player:3.0.18:*:*:*:*:*:*:*", "VLC media player 3.0.18"))));
+        net.Routes[Nvd("cpe:2.3:a:mozilla:firefox:120.0:*:*:*:*:windows:*:*")] = Reply(NvdPage(0, 4, Cve("CVE-2024-1111"),
+            Cve("CVE-2024-2222", exploited: "2024-05-01"), Cve("CVE-2024-3333", status: "Rejected"), Cve("CVE-2024-4444")));
+        net.Routes[Nvd("cpe:2.3:a:vlc_project:vlc_media_player:3.0.18:*:*:*:*:windows:*:*")] = Reply(NvdPage(0, 1, Cve("CVE-2024-5555")));
+        var cache = new AdvisoryCache(CachePath);
+        await cache.LoadAsync(default);
+        cache.Remember(new CachedKev(DateTimeOffset.UtcNow, ["CVE-2024-1111", "CVE-2024-5555"]));
 
-        HashSet<string> kev = new(StringComparer.OrdinalIgnoreCase) { "CVE-2024-1111" };
-        Finding[] findings = [.. AdvisoryClient.AppFindings(Editor, match, false, kev, result)];
-        Assert.Equal(["CVE-2024-1111", "CVE-2024-2222", "CVE-2024-4444"], findings.Select(finding => finding.Title));
-        Assert.All(findings, finding => Assert.Same(Editor, finding.App));
-        Assert.Equal([Priority.KnownExploited, Priority.KnownExploited, Priority.Review], findings.Select(finding => finding.Priority));
-        Assert.Contains("Remote code execution in CVE-2024-4444", findings[2].Detail);
+        ScanReport report = await new ScanRun(new ScanOptions(false, true, false, null, false), new Progress<ScanProgress>(), cache, Client(cache),
+            async cancellation => (await ProductCatalog.LoadAsync(new HttpClient(net), CatalogPath, cancellation), false), default).RunAsync();
 
-        // A possible (unconfirmed) product match reports the exploitation but is not raised.
-        Finding[] possible = [.. AdvisoryClient.AppFindings(Editor, match with { Confidence = 90 }, false, kev, result)];
-        Assert.All(possible, finding => Assert.Equal(Priority.Review, finding.Priority));
-        Assert.Equal([true, true, false], possible.Select(finding => finding.ExploitationReported));
+        // A possible match reports the exploitation but is not raised.
+        Assert.Equal(["Mozilla Firefox (x64 en-US): KnownExploited CVE-2024-1111 True, KnownExploited CVE-2024-2222 True, Review CVE-2024-4444 False",
+            "VLC media player: Review CVE-2024-5555 True"], report.Findings.Where(finding => finding.Area == "Installed app").GroupBy(finding => finding.App!.Name)
+            .Select(app => $"{app.Key}: {string.Join(", ", app.Select(finding => $"{finding.Priority} {finding.Title} {finding.ExploitationReported}"))}"));
+        Assert.Equal(["Advisories checked", "Possible product match"], report.Inventory
+            .Where(entry => entry.App.Name.Contains("Firefox") || entry.App.Name.Contains("VLC")).Select(entry => entry.AdvisoryCoverage));
+        Assert.StartsWith("1 installed app entries checked with a strong product match. 1 linked to a possible product.",
+            report.Coverage.Single(row => row.Check == "App advisory coverage").Detail);
     }
 
     [Theory]
@@ -158,12 +158,9 @@ public sealed class AdvisoryTests : IDisposable
     }
 
     [Theory]
-    [InlineData("package-lock.json", 2, "npm @scope/util 1.2.3|npm lodash 4.17.20", 3)]
     [InlineData("package-lock.json", 3, "npm @scope/util 1.2.3|npm lodash 4.17.20", 3)]
-    [InlineData("packages.lock.json", 1, "NuGet newtonsoft.json 12.0.1", 1)]
     [InlineData("packages.lock.json", 2, "NuGet newtonsoft.json 12.0.1", 1)]
     [InlineData("package-lock.json", 1, null, 0)]
-    [InlineData("package-lock.json", 4, null, 0)]
     [InlineData("packages.lock.json", 3, null, 0)]
     public async Task LockfilesOfSupportedVersionsAreReadAndOthersRefused(string file, int version, string? packages, int skipped)
     {

@@ -1,3 +1,5 @@
+using System.Reflection;
+
 // The stand-ins' registry and data are shared, so test classes do not run at once.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -56,6 +58,10 @@ internal static class Ui
         };
         timer.Start();
     }
+
+    /// <summary>Under Mono a MessageBox is a Form that keeps its text in msgbox_text.</summary>
+    public static string MessageText(Form box) =>
+        (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(box);
 
     public static IEnumerable<Control> All(Control root) =>
         root.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));

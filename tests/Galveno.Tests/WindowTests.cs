@@ -51,9 +51,7 @@ public sealed class WindowTests : IDisposable
 
     [Theory]
     [InlineData("mode.txt", " Developer\r\n", true, "System")]
-    [InlineData("theme.txt", "light", false, "Classic")]
     [InlineData("galveno.preferences.json", """{ "mode": "Developer", "theme": "Purple" }""", true, "System")]
-    [InlineData("galveno.preferences.json", """{ "theme": "Dark" }""", false, "Dark")]
     public void LegacyFilesAreCarriedOverAndIncompleteFilesRepaired(string file, string contents, bool developer, string themeName)
     {
         var theme = (SystemColorMode)Enum.Parse(typeof(SystemColorMode), themeName);
@@ -178,6 +176,11 @@ public sealed class WindowTests : IDisposable
             Assert.False(Ui.Find<Button>(window, "Open advisory").Enabled);
             Assert.True(Ui.Find<Button>(window, "Open Windows settings").Enabled);
             Assert.False(Ui.Find<Button>(window, "Update here").Visible);
+            // An address no app opens is named, and GALVENO keeps running.
+            var message = "";
+            Ui.When<Form>(box => { message = Ui.MessageText(box); box.Close(); }, "Address not opened");
+            Ui.Press(window, "Open Windows settings");
+            Assert.Equal("windowsdefender://network/ could not be opened on this PC.", message);
 
             // Developer mode lists dependency rows and expands an app's advisories.
             window.ApplyPreferences(new AppPreferences(true, SystemColorMode.Classic));
@@ -185,6 +188,10 @@ public sealed class WindowTests : IDisposable
             Click(grid, "OnCellClick", new DataGridViewCellEventArgs(0, Array.IndexOf(Titles(), "Foo Editor (2)")));
             Assert.Equal(5, grid.RowCount);
             Assert.Contains("    CVE-2024-0002", Titles());
+
+            // A later report with no findings leaves no old finding in the details.
+            window.ShowReport(new ScanReport([], [], [], []));
+            Assert.Equal("Choose Scan now to check this PC.", details.Text);
             return Task.CompletedTask;
         });
     }

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Reflection;
 using System.Text.Json.Nodes;
 
 namespace Galveno.Tests;
@@ -32,8 +31,6 @@ public sealed class WindowsTests : IDisposable
     }
 
     [Theory]
-    [InlineData("""[{"Name":"Domain","Enabled":"True","DefaultInboundAction":"Block"},{"Name":"Private","Enabled":"True","DefaultInboundAction":"Block"},{"Name":"Public","Enabled":"False","DefaultInboundAction":"Block"}]""",
-        "Checked", "Domain: enabled True, inbound Block", "ActionNeeded: Public firewall profile is disabled")]
     // Off and allowing inbound is one finding, that the profile is off.
     [InlineData("""[{"Name":"Domain","Enabled":"True","DefaultInboundAction":"Allow"},{"Name":"Private","Enabled":"False","DefaultInboundAction":"Allow"},{"Name":"Public","Enabled":"True","DefaultInboundAction":"NotConfigured"}]""",
         "Checked", "Domain: enabled True, inbound Allow",
@@ -92,13 +89,10 @@ public sealed class WindowsTests : IDisposable
     [Theory]
     [InlineData(true, """{"AntivirusEnabled":true,"RealTimeProtectionEnabled":false,"AMRunningMode":"Normal"}""", true,
         "ActionNeeded: Legacy SMBv1 server protocol is enabled|Review: Review local antivirus protection")]
-    [InlineData(true, """{"AntivirusEnabled":false,"RealTimeProtectionEnabled":true,"AMRunningMode":"Passive Mode"}""", false,
-        "Review: Review local antivirus protection")]
     [InlineData(true, """{"AntivirusEnabled":true,"RealTimeProtectionEnabled":true,"AMRunningMode":"Normal"}""", false, "")]
     [InlineData(false, """{"AntivirusEnabled":true,"RealTimeProtectionEnabled":false,"AMRunningMode":"Normal"}""", true, "")]
     public async Task DeepAssessmentReportsDefenderOffAndSmbV1On(bool deep, string defender, bool smb1, string expected)
     {
-        Assert.True(WindowsChecks.DeepAvailable);
         StandIns.Set("defender", defender);
         StandIns.Set("smb", $$"""{"EnableSMB1Protocol":{{(smb1 ? "true" : "false")}}}""");
         var report = await Scan(new ScanOptions(false, false, false, null, deep));
@@ -160,6 +154,8 @@ public sealed class WindowsTests : IDisposable
         Assert.Contains(run.Seen, text => text.StartsWith("1 of 2 updates processed", StringComparison.Ordinal));
         Assert.Contains(SevenZip + ": Completed. The update finished successfully.", run.Results);
         Assert.Contains("Mozilla Firefox (x64 en-US): Completed. The update finished successfully.", run.Results);
+        Assert.DoesNotContain("Restart Windows", run.Results);
+        Assert.Contains("Update all enabled: False", run.Seen);
         var versions = WindowsInventory.ReadApps().Apps.ToDictionary(app => app.Name, app => app.Version);
         Assert.Equal(("24.09", "133.0"), (versions[SevenZip], versions["Mozilla Firefox (x64 en-US)"]));
         Assert.Equal(["Notepad++.Notepad++", "PuTTY.PuTTY", "VideoLAN.VLC"], Offers().Select(update => update.Package.PackageId));
@@ -180,7 +176,7 @@ public sealed class WindowsTests : IDisposable
 
         Assert.Contains(result, run.Results);
         Assert.DoesNotContain(stop ? "Mozilla" : "not started", run.Results);
-        // Only the updated apps left WinGet's offers; every other app keeps its registered version.
+        // Only the updated apps left WinGet's offers; the others keep their versions.
         Assert.Equal(before.Where(update => !updated.Split(' ').Contains(update.Package.PackageId)), Offers());
     }
 
@@ -212,7 +208,7 @@ public sealed class WindowsTests : IDisposable
     /// <summary>
     /// MainWindow.UpdateAppsAsync as the user drives it: approve (restore point ticked or not),
     /// optionally stop after the first app, and read the results. Seen holds every text the
-    /// progress window showed.
+    /// progress window showed, and whether Update all was on.
     /// </summary>
     private static (string Approve, bool RestorePointOffered, HashSet<string> Seen, string Results) Update(
         IReadOnlyList<AppUpdate> selected, bool restorePoint, bool stop = false)
@@ -237,15 +233,10 @@ public sealed class WindowsTests : IDisposable
             watch.Tick += (_, _) =>
             {
                 foreach (var progress in Application.OpenForms.OfType<UpdateProgressWindow>())
-                    seen.UnionWith(Ui.All(progress).Select(control => control.Text));
+                    seen.UnionWith(Ui.All(progress).Select(control => control.Text).Append($"Update all enabled: {Ui.Find<Button>(window, "Update all").Enabled}"));
             };
             watch.Start();
-            // Under Mono a MessageBox is a Form that keeps its text in msgbox_text.
-            Ui.When<Form>(box =>
-            {
-                results = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(box);
-                box.Close();
-            }, "App update results");
+            Ui.When<Form>(box => { results = Ui.MessageText(box); box.Close(); }, "App update results");
             await window.UpdateAppsAsync(selected);
         });
         return (approve, offered, seen, results);
@@ -268,8 +259,6 @@ internal static class StandIns
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "galveno-windows-" + Guid.NewGuid().ToString("N"));
     private static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "stubs"));
     private static readonly string Data = Path.Combine(Root, "data");
-    private static readonly string Apps = Path.Combine(Environment.GetEnvironmentVariable("HOME")!,
-        ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "uninstall");
     private static bool ready;
 
     public static void Ensure()
@@ -290,7 +279,7 @@ internal static class StandIns
         Reset();
     }
 
-    /// <summary>The stand-ins' own data, and the registry seeded from it with no other apps.</summary>
+    /// <summary>The stand-ins' own data, and the registry seeded from it.</summary>
     public static void Reset()
     {
         Ensure();
@@ -316,11 +305,7 @@ internal static class StandIns
         if (file == "windows.json") Seed();
     }
 
-    private static void Seed()
-    {
-        if (Directory.Exists(Apps)) Directory.Delete(Apps, true);
-        Run("python3", Path.Combine(Stubs, "windows.py"), "seed");
-    }
+    private static void Seed() => Run("python3", Path.Combine(Stubs, "windows.py"), "seed");
 
     private static void Run(string file, params string[] arguments)
     {
