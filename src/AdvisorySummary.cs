@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace Galveno;
 
 /// <summary>
@@ -118,9 +120,9 @@ internal static class AdvisorySummary
     }
 
     /// <summary>
-    /// This is a plain substring test, so a stem like "impersonat" also matches "impersonate" and
-    /// "impersonation".
+    /// Each phrase must start a word, so a stem like "impersonat" also matches "impersonate" and
+    /// "impersonation", but "hang" does not match "change".
     /// </summary>
     private static bool Includes(string description, params string[] phrases) =>
-        phrases.Any(phrase => description.Contains(phrase, StringComparison.Ordinal));
+        phrases.Any(phrase => Regex.IsMatch(description, @"\b" + Regex.Escape(phrase)));
 }

@@ -413,7 +413,7 @@ internal sealed class ScanRun
                     (cisa.Length == 0 ? "" : "\r\nCISA KEV matches: " + string.Join(", ", cisa) + ".") +
                     (cves.Length == 0 ? "\r\nWindows Update supplied no CVE IDs for this update." : "\r\nAssociated CVEs: " + string.Join(", ", cves) + "."),
                     "Open Windows Update, review the security update, and install it when ready. Save your work before restarting if Windows requests it. On managed PCs, use your organization's update process.",
-                    link, "ms-settings:windowsupdate", CisaKevIds: cves));
+                    link, "ms-settings:windowsupdate", CisaKevIds: cisa));
             }
             coverage.Enqueue(new Coverage("Windows security updates",
                 search.Result == 2 && withoutCve == 0 ? "Checked" : "Partial",

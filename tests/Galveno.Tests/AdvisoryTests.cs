@@ -135,6 +135,8 @@ public sealed class AdvisoryTests : IDisposable
         Assert.Equal(["Mozilla Firefox (x64 en-US): KnownExploited CVE-2024-1111 True, KnownExploited CVE-2024-2222 True, Review CVE-2024-4444 False",
             "VLC media player: Review CVE-2024-5555 True"], report.Findings.Where(finding => finding.Area == "Installed app").GroupBy(finding => finding.App!.Name)
             .Select(app => $"{app.Key}: {string.Join(", ", app.Select(finding => $"{finding.Priority} {finding.Title} {finding.ExploitationReported}"))}"));
+        // "change" holds "hang" but names no denial of service.
+        Assert.Equal("This could let someone run unwanted code.", report.Findings.First(finding => finding.Area == "Installed app").ExploitDetail);
         Assert.Equal(["Advisories checked", "Possible product match"], report.Inventory
             .Where(entry => entry.App.Name.Contains("Firefox") || entry.App.Name.Contains("VLC")).Select(entry => entry.AdvisoryCoverage));
         Assert.StartsWith("1 installed app entries checked with a strong product match. 1 linked to a possible product.",
@@ -291,7 +293,7 @@ public sealed class AdvisoryTests : IDisposable
 
     private static string Cve(string id, string status = "Analyzed", string? exploited = null) => Json(new
     {
-        cve = new { id, vulnStatus = status, descriptions = new[] { new { lang = "en", value = "Remote code execution in " + id } }, cisaExploitAdd = exploited },
+        cve = new { id, vulnStatus = status, descriptions = new[] { new { lang = "en", value = "Remote code execution after a settings change in " + id } }, cisaExploitAdd = exploited },
     });
 
     private void OsvAdvisory(string id, string[] aliases, string? withdrawn = null) =>

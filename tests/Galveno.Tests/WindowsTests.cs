@@ -63,6 +63,7 @@ public sealed class WindowsTests : IDisposable
         Assert.Equal("https://msrc.microsoft.com/update-guide/vulnerability/CVE-2024-21351", cumulative.Link);
         Assert.StartsWith("24H2 (build 26100.2605). Windows Update reports", cumulative.Detail);
         Assert.Contains("CISA KEV matches: CVE-2024-21351.", cumulative.Detail);
+        Assert.Equal(["CVE-2024-21351"], cumulative.CisaKevIds);
         var recovery = Assert.Single(findings, finding => finding.Title.Contains("KB5034441"));
         Assert.Equal(Priority.Review, recovery.Priority);
         Assert.Equal("https://support.microsoft.com/help/5034441", recovery.Link);
