@@ -8,7 +8,7 @@ internal sealed class AdvisoryCache(string path)
     public static readonly string DefaultPath = Path.Combine(Path.GetDirectoryName(ProductCatalog.DefaultCache)!, "advisories-v1.json");
     private static readonly TimeSpan NvdLifetime = TimeSpan.FromHours(4);
     private static readonly TimeSpan KevLifetime = TimeSpan.FromHours(1);
-    private string fp = path;
+    private string filePath = path;
     private const int MaxProducts = 2048, MaxStoredAdvisories = 20000;
     private const long MaxCacheBytes = 128L << 20;
     private readonly object state = new();
@@ -28,7 +28,7 @@ internal sealed class AdvisoryCache(string path)
             CacheFile? loaded = null;
             try
             {
-                using FileStream file = new(fp, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete);
+                using FileStream file = new(filePath, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete);
                 // A file over 128 MiB, or one that is missing or unreadable, gives an empty cache
                 // instead of an error.
                 if (file.Length <= MaxCacheBytes) loaded = await JsonSerializer.DeserializeAsync<CacheFile>(file, cancellationToken: cancellation);
@@ -41,10 +41,10 @@ internal sealed class AdvisoryCache(string path)
         finally { fileAccess.Release(); }
     }
 
-    public CachedAdvisories? Find(string cpe) { lock (state) { CachedAdvisories? by = data?.Products.GetValueOrDefault(cpe); return by is not null && Fresh(by.CheckedAt, NvdLifetime) ? by : null; } }
-    public CachedKev? KnownExploited { get { lock (state) { CachedKev? by = data?.Kev; return by is not null && Fresh(by.CheckedAt, KevLifetime) ? by : null; } } }
+    public CachedAdvisories? Find(string cpe) { lock (state) { CachedAdvisories? cached = data?.Products.GetValueOrDefault(cpe); return cached is not null && Fresh(cached.CheckedAt, NvdLifetime) ? cached : null; } }
+    public CachedKev? KnownExploited { get { lock (state) { CachedKev? cached = data?.Kev; return cached is not null && Fresh(cached.CheckedAt, KevLifetime) ? cached : null; } } }
     public void Remember(string cpe, CachedAdvisories entry) { lock (state) { (data ?? throw new InvalidOperationException("Load the advisory cache before adding results.")).Products[cpe] = entry; dirty = true; } }
-    public void Remember(CachedKev entry) { lock (state) { CacheFile by = data ?? throw new InvalidOperationException("Load the advisory cache before adding results."); data = by with { Kev = entry }; dirty = true; } }
+    public void Remember(CachedKev entry) { lock (state) { CacheFile current = data ?? throw new InvalidOperationException("Load the advisory cache before adding results."); data = current with { Kev = entry }; dirty = true; } }
 
     public async Task SaveAsync(CancellationToken cancellation = default)
     {
@@ -63,7 +63,7 @@ internal sealed class AdvisoryCache(string path)
                 dirty = false;
             }
             bool saved = false;
-            try { await AtomicFile.WriteJsonAsync(fp, snapshot, cancellation); saved = true; }
+            try { await AtomicFile.WriteJsonAsync(filePath, snapshot, cancellation); saved = true; }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
             finally { if (!saved) lock (state) dirty = true; }

@@ -168,14 +168,14 @@ internal sealed partial class ProductCatalog
         Dictionary<CatalogProduct, int> scores = [];
         foreach (CatalogProduct product in names[compact])
         {
-            bool sameIssuer = MatchesPublisher(product, publisher);
+            bool samePublisher = MatchesPublisher(product, publisher);
             // Short exact names are risky, so require the registry publisher
             // unless the NVD product is uniquely specific or its release
             // span proves the installed major version is part of that product.
-            if (sameIssuer || compact.Length >= 5 ||
+            if (samePublisher || compact.Length >= 5 ||
                 (compact.Length == 4 && IsKnownMajor(product, major)))
             {
-                scores[product] = sameIssuer ? 100 : 85;
+                scores[product] = samePublisher ? 100 : 85;
             }
         }
 
@@ -493,12 +493,12 @@ internal sealed partial class ProductCatalog
             {
                 if (names.Names.Count >= MaxAliases) return;
                 if (title.GetProperty("lang").GetString() != "en") continue;
-                if (title.GetProperty("title").GetString() is { } account &&
-                    account.Length <= MaxAliasLength)
+                if (title.GetProperty("title").GetString() is { } titleText &&
+                    titleText.Length <= MaxAliasLength)
                 {
                     // Titles get the same cleaning as installed names, minus this CPE name's own
                     // version, so both sides compare in one form.
-                    names.Names.Add(CleanName(account, Unescape(fields[5])));
+                    names.Names.Add(CleanName(titleText, Unescape(fields[5])));
                 }
             }
         }
@@ -542,5 +542,5 @@ internal sealed partial class ProductCatalog
         public int? Last { get; set; }
     }
 
-        private sealed record CatalogCache(DateTimeOffset Downloaded, CatalogProduct[] Products);
+    private sealed record CatalogCache(DateTimeOffset Downloaded, CatalogProduct[] Products);
 }

@@ -52,14 +52,14 @@ internal sealed partial class ReleaseVersion : IComparable<ReleaseVersion>
 
         for (var index = 0; index < Math.Min(prerelease.Length, other.prerelease.Length); index++)
         {
-            var current = prerelease[index];
-            var expected = other.prerelease[index];
-            var currentNumeric = IsNumeric(current);
-            var expectedNumeric = IsNumeric(expected);
+            var left = prerelease[index];
+            var right = other.prerelease[index];
+            var leftNumeric = IsNumeric(left);
+            var rightNumeric = IsNumeric(right);
             // Numeric identifiers sort below alphanumeric ones.
-            if (currentNumeric != expectedNumeric) return currentNumeric ? -1 : 1;
-            var result = currentNumeric ? CompareNumbers(current, expected) :
-                string.CompareOrdinal(current, expected);
+            if (leftNumeric != rightNumeric) return leftNumeric ? -1 : 1;
+            var result = leftNumeric ? CompareNumbers(left, right) :
+                string.CompareOrdinal(left, right);
             if (result is not 0) return result;
         }
         // When all shared identifiers are equal, the longer list wins, so 1.0.0-alpha is below
@@ -84,7 +84,7 @@ internal sealed partial class ReleaseVersion : IComparable<ReleaseVersion>
     private static Regex VersionPattern() => VersionPatternRegex;
 }
 
-/// <summary>Inputs and bounded timeouts for the foreground update foundation.</summary>
+/// <summary>Inputs and bounded timeouts for the signed update check.</summary>
 internal sealed record SelfUpdateOptions(
     Uri Feed,
     IReadOnlyDictionary<string, string> TrustedKeys,

@@ -29,11 +29,11 @@ internal sealed class ScanEngine
         try
         {
             var run = new ScanRun(options, progress, cache, advisory,
-                async c =>
+                async token =>
                 {
                     var previous = loadedCatalog;
                     loadedCatalog = await ProductCatalog.LoadAsync(
-                        Http, ProductCatalog.DefaultCache, c, previous);
+                        Http, ProductCatalog.DefaultCache, token, previous);
                     // True only when LoadAsync handed back the same instance as before and it
                     // carries no notice.
                     return (loadedCatalog, ReferenceEquals(previous, loadedCatalog)

@@ -68,14 +68,14 @@ internal sealed class ScanProgressWindow : Form
 
         for (var i = 0; i < plan.Length; i++)
         {
-            var id = plan[i];
+            var stage = plan[i];
             // Rows 0 to 2 hold the title, summary and overall bar, so stage rows start at 3 and
             // the cancel button goes at plan.Length + 3.
             var rowIndex = i + 3;
             panel.RowStyles.Add(new RowStyle(SizeType.Absolute, 43F));
             panel.Controls.Add(new Label
             {
-                Text = ScanProgress.Name(id),
+                Text = ScanProgress.Name(stage),
                 Dock = DockStyle.Fill,
                 TextAlign = ContentAlignment.MiddleLeft,
             }, 0, rowIndex);
@@ -99,13 +99,13 @@ internal sealed class ScanProgressWindow : Form
             var bar = new ScanMeter
             {
                 Dock = DockStyle.Fill,
-                AccessibleName = $"{ScanProgress.Name(id)} progress",
+                AccessibleName = $"{ScanProgress.Name(stage)} progress",
                 Margin = new Padding(3, 0, 3, 5),
             };
             textAndBar.Controls.Add(detail, 0, 0);
             textAndBar.Controls.Add(bar, 0, 1);
             // Dictionary.Add throws if the plan lists the same stage twice.
-            stages.Add(id, new StageRow(detail, bar));
+            stages.Add(stage, new StageRow(detail, bar));
             panel.Controls.Add(textAndBar, 1, rowIndex);
         }
 

@@ -296,8 +296,8 @@ internal sealed class UpdateProgressWindow : Form {
         current.ShowProgress(progress.Percent ?? 0, progress.Percent is null);
     }
     private void ShowSummary() {
-        string kept = stopping ? "Stopping after the current app" : elapsed.Elapsed.ToString(@"m\:ss") + " elapsed";
-        summary.Text = $"{processed} of {total} updates processed · {kept}";
+        string status = stopping ? "Stopping after the current app" : elapsed.Elapsed.ToString(@"m\:ss") + " elapsed";
+        summary.Text = $"{processed} of {total} updates processed · {status}";
     }
 }
 /// <summary>Small pure URL validation used by finding rows.</summary>
