@@ -140,7 +140,7 @@ internal sealed class AdvisoryClient(HttpClient http, AdvisoryCache cache)
                 throw new InvalidDataException("NVD returned inconsistent advisory pages.");
             // 20,000 is NvdPageSize × MaxNvdPages (500 × 40), so a larger total could never finish
             // paging.
-            if (totalResults > 20_000)
+            if (totalResults > NvdPageSize * MaxNvdPages)
                 throw new InvalidDataException("NVD returned more advisories for this app than GALVENO can check in one lookup.");
 
             foreach (JsonElement item in vulnerabilities.EnumerateArray())

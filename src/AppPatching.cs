@@ -43,7 +43,7 @@ internal static partial class WinGetClient
         var exitCode = process.ExitCode;
         // These two exit codes mean an empty update list rather than a failure, so they return no
         // packages and no ignored rows.
-        if (exitCode is unchecked((int)0x8A15002B) or unchecked((int)0x8A150014))
+        if (exitCode is WinGetExitCodes.UpdateNotApplicable or WinGetExitCodes.NoApplicationsFound)
             return new([], 0, hasDiagnostics);
         if (process.ExitCode != 0)
             throw new InvalidOperationException(
@@ -150,7 +150,7 @@ internal static partial class WinGetClient
         if (!current.IsComplete)
             throw new InvalidOperationException("WinGet could not verify the approved update. Run a new scan.");
         if (current.Packages.Length == 0)
-            return WinGetExitCodes.Describe(unchecked((int)0x8A15002B))!;
+            return WinGetExitCodes.Describe(WinGetExitCodes.UpdateNotApplicable)!;
 
         var registration = approved.App.Registration;
         var inventory = WindowsInventory.ReadApps(CancellationToken.None, registration);
@@ -292,7 +292,7 @@ internal static partial class WinGetClient
             return Process.Start(start)
                 ?? throw new InvalidOperationException("WinGet could not start.");
         }
-        catch (System.ComponentModel.Win32Exception exception)
+        catch (Win32Exception exception)
         {
             throw new InvalidOperationException(
                 "WinGet could not start. Check that Microsoft App Installer is installed and its WinGet alias is enabled.",

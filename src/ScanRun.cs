@@ -78,7 +78,7 @@ internal sealed class ScanRun
         else
         {
             coverage.Enqueue(new Coverage("Deep assessment", "Skipped",
-                options.Deep ? "This mode requires 2 logical processors and 2 GiB of memory available to the app." : "Deep local assessment was left off."));
+                options.Deep ? "This mode requires " + WindowsChecks.DeepRequirement + "." : "Deep local assessment was left off."));
         }
         await Task.WhenAll(primary);
         // A stage can finish normally after cancellation because CheckAsync stops recording
