@@ -1,14 +1,3 @@
-using System.Buffers;
-using System.Diagnostics.CodeAnalysis;
-using System.IO.Compression;
-using System.Net.Http.Headers;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text.Json;
-using System.Xml.XPath;
-
 namespace Galveno;
 
 /// <summary>

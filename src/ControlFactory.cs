@@ -21,19 +21,18 @@ internal static class ControlFactory
 
     public static FlowLayoutPanel CreateFlow()
     {
-        FlowLayoutPanel flow = new()
+        return new FlowLayoutPanel
         {
             AutoSize = true,
             AutoSizeMode = AutoSizeMode.GrowAndShrink,
             WrapContents = false,
             Margin = Padding.Empty
         };
-        return flow;
     }
 
     public static TextBox CreateDetails()
     {
-        TextBox details = new()
+        return new TextBox
         {
             Dock = DockStyle.Fill,
             ReadOnly = true,
@@ -43,7 +42,6 @@ internal static class ControlFactory
             BackColor = AppTheme.Surface,
             ForeColor = AppTheme.Ink
         };
-        return details;
     }
 
     /// <summary>
