@@ -264,7 +264,7 @@ internal static partial class WinGetClient
         }
     }
 
-    private static void RedirectOutput(ProcessStartInfo start)
+    internal static void RedirectOutput(ProcessStartInfo start)
     {
         start.CreateNoWindow = true;
         start.RedirectStandardOutput = true;

@@ -21,11 +21,7 @@ internal static class WindowsPowerShell
     public static async Task<T> ReadJsonAsync<T>(string script, TimeSpan timeout, CancellationToken cancellation)
     {
         var start = StartInfo(script);
-        start.CreateNoWindow = true;
-        start.RedirectStandardOutput = true;
-        start.RedirectStandardError = true;
-        start.StandardOutputEncoding = Encoding.UTF8;
-        start.StandardErrorEncoding = Encoding.UTF8;
+        WinGetClient.RedirectOutput(start);
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
         deadline.CancelAfter(timeout);
         cancellation.ThrowIfCancellationRequested();
