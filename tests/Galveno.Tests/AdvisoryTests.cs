@@ -182,6 +182,7 @@ public sealed class AdvisoryTests : IDisposable
     [InlineData(true)]
     public async Task AScanChecksTheLockfileWithOsvAndRaisesKevListedAdvisories(bool refresh)
     {
+        StandIns.Reset();
         var cache = new AdvisoryCache(CachePath);
         await cache.LoadAsync(default);
         cache.Remember(new CachedKev(DateTimeOffset.UtcNow, ["CVE-2021-23337"]));
